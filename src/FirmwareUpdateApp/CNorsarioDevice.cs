@@ -1,0 +1,467 @@
+using System;
+using System.Windows.Forms;
+using cyvoVik;
+using UsbLibrary;
+using nRFReadyDongleLibrary;
+using jalroRio;
+
+namespace FirmwareUpdateApp
+{
+    /// <summary>
+    /// Device side of the updater: keeps each chip's reported info, owns one wDFU engine per chip
+    /// and funnels all USB traffic through single-slot send and receive buffers that OnMainProcess
+    /// drains.
+    /// </summary>
+    class CNorsarioDevice
+    {
+        public delegate void onEventsCallBack_T(int code, int type, String objString);
+        public delegate void usbTxDataCallback_T(byte[] data, int size);
+        public delegate void onDfuStartCallBack_T(int type, uint pid);
+
+        public usbTxDataCallback_T usbAppTxDataCallback;
+        public usbTxDataCallback_T usbDfuTxDataCallback;
+        public onEventsCallBack_T eventsCallBack;
+
+        public Boolean dfuInAnotherUSBFlag;
+        public Boolean usbIsDfuModeNow;
+        public wanidef.this_info_t mcu1Info;
+        public wanidef.this_info_t mcu2Info;
+        public wDFU mcu1Dfu;
+        public wDFU mcu2Dfu;
+
+        private Boolean readInfoFlag;
+        private Boolean readInfoTimer_Enable;
+        private UInt32 customerPID;
+        public UsbHidPort usbPort = new UsbHidPort();
+        private nRFReadyDongle usbLib;
+        private int usbDeviceAppConnectedState;
+        /// <summary>
+        /// Cleared in the constructor but never read in this class.
+        /// </summary>
+        private byte[] ag_usb_rng = new byte[5];
+        private Boolean usbDataTxFlag;
+        private int usbDataTxLength;
+        private byte[] usbDataTxFifo = new byte[64];
+        private Boolean usbDataRxFlag;
+        private int usbDataRxLength;
+        private byte[] usbDataRxFifo = new byte[64];
+        private byte[] usbDataRevceiveBuffer = new byte[64];
+
+        public CNorsarioDevice(uint pid, int usbVID, int usbPID, int usbInterface)
+        {
+
+            customerPID = pid;
+            usbIsDfuModeNow = false;
+            mcu1Info.dfumode = false;
+            mcu1Info.pid = 0;
+            mcu2Info.dfumode = false;
+            mcu2Info.pid = 0;
+            mcu1Dfu = new wDFU();
+            mcu1Dfu.usbTxDataCallback += new wDFU.usbTxDataCallback_T(onMcu1DfuTxDataCallback);
+            mcu1Dfu.onEventsCallBack += new wDFU.onEventsCallBack_T(onEvnetCallback);
+            mcu2Dfu = new wDFU();
+            mcu2Dfu.usbTxDataCallback += new wDFU.usbTxDataCallback_T(onMcu2DfuTxDataCallback);
+            mcu2Dfu.onEventsCallBack += new wDFU.onEventsCallBack_T(onEvnetCallback);
+
+            readInfoFlag = false;
+            readInfoTimer_Enable = false;
+            Array.Clear(ag_usb_rng, 0, ag_usb_rng.Length);
+            Array.Clear(usbDataRevceiveBuffer, 0, usbDataRevceiveBuffer.Length);
+            usbPort.VendorId = usbVID;
+            usbPort.ProductId = usbPID;
+            usbPort.DFU_Flag = true;
+            usbPort.isDongle_Flag = false;
+            usbPort.PreferredInterface = usbInterface;
+            usbLib = new nRFReadyDongle(usbPort);
+            usbLib.Connected += new System.EventHandler(this.OnUsbConnectedCallback);
+            usbLib.Disconnected += new System.EventHandler(this.OnUsbRemovedCallback);
+            usbLib.On_usbDataReceive += new System.EventHandler(this.OnUsbRxDataCallback);
+
+            usbAppTxDataCallback += new usbTxDataCallback_T(this.OnUsbTxDataCallback);
+            usbDfuTxDataCallback += new usbTxDataCallback_T(this.OnUsbTxDataCallback);
+        }
+
+        /// <summary>
+        /// Called periodically. While info polling is enabled it resends the info request until a
+        /// reply arrives; otherwise the tick goes to both update engines, so the engines get no
+        /// ticks while polling is on.
+        /// </summary>
+        public void onTimerEvnet()
+        {
+            if (readInfoTimer_Enable == true)
+            {
+                if (readInfoFlag == true)
+                {
+                    getInfoRequest();
+                }
+            }
+            else
+            {
+                if (mcu1Dfu != null)
+                {
+                    mcu1Dfu.onTimerEvnet();
+                }
+                if (mcu2Dfu != null)
+                {
+                    mcu2Dfu.onTimerEvnet();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Every received 64-byte packet lands here. Byte 0 carries the logical device in bits 5-6
+        /// and a command id in bits 0-4; packets that fail isPacketRight are dropped before either
+        /// is looked at.
+        /// </summary>
+        public void on_rxProcess(byte[] usbData, int size, bool fromDfu)
+        {
+            Array.Copy(usbData, 0, usbDataRevceiveBuffer, 0, size);
+
+            byte[] info = new byte[59];
+            byte devID;
+            byte logDev;
+
+            if (false == wanisharetoall.isPacketRight(ref (usbDataRevceiveBuffer), size))
+            {
+                return;
+            }
+            logDev = (byte)((usbDataRevceiveBuffer[0] >> 5) & 0x03);
+            devID = (byte)((usbDataRevceiveBuffer[0]) & 0x1F);
+            if (logDev == 0x00)
+            {
+                if (devID == 0x00)
+                {
+                    // Only an info reply whose byte 3 is zero is parsed; its 59-byte payload
+                    // begins at byte 4.
+                    if ((usbDataRevceiveBuffer[3]) == 0)
+                    {
+                        Array.Copy(usbDataRevceiveBuffer, 4, info, 0, info.Length);
+                        getsystemInfo(ref info, logDev);
+                    }
+                }
+                else
+                {
+                    // Chip-1 traffic coming from the update channel is passed on only while chip 1
+                    // reports update mode; traffic from the normal channel is always passed on.
+                    if (((mcu1Info.dfumode == true) && fromDfu == true) || fromDfu == false)
+                    {
+                        mcu1Dfu.rx_Process(usbDataRevceiveBuffer, size);
+                    }
+                }
+            }
+            else if (logDev == 0x01)
+            {
+                if (mcu2Dfu != null)
+                {
+                    mcu2Dfu.rx_Process(usbDataRevceiveBuffer, size);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Sends command 0 with a payload of 0x01, while the info request sends command 0 with
+        /// 0x00.
+        /// </summary>
+        public Boolean clearAllRequest()
+        {
+            byte[] data = new byte[1] { 0x01 };
+            usbTxData(0, 0x00, 0x0000, data, data.Length);
+
+            return true;
+        }
+
+        public void start_ReadInfo()
+        {
+            readInfoFlag = true;
+            readInfoTimer_Enable = true;
+
+            getInfoRequest();
+        }
+
+        public void stop_ReadInfo()
+        {
+            readInfoTimer_Enable = false;
+            readInfoFlag = false;
+        }
+
+        /// <summary>
+        /// Polling has to stop first, because onTimerEvnet only ticks the engines once polling is
+        /// off. The value 59 matches the payload size of a 64-byte packet.
+        /// </summary>
+        public Boolean start_mcu1DFU(ref CNorsarioHex norsarioHex)
+        {
+            stop_ReadInfo();
+
+            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, 59, 1);
+
+        }
+
+        public Boolean start_mcu2DFU(ref CNorsarioHex norsarioHex)
+        {
+            stop_ReadInfo();
+
+            return mcu2Dfu.dfu_Start(mcu2Info.pid, norsarioHex, 59, 2);
+
+        }
+
+        public void stop_mcu1Dfu()
+        {
+            mcu1Dfu.dfu_Stop();
+        }
+
+        public void stop_mcu2Dfu()
+        {
+            if (mcu2Dfu != null)
+            {
+                mcu2Dfu.dfu_Stop();
+            }
+        }
+
+        public void stopALL()
+        {
+            stop_ReadInfo();
+            stop_mcu1Dfu();
+            stop_mcu2Dfu();
+        }
+
+        public void onRemoved()
+        {
+            stopALL();
+        }
+
+        public void OnConnected(bool dfuMode)
+        {
+            usbIsDfuModeNow = dfuMode;
+            start_ReadInfo();
+        }
+
+        public void getInfoRequest()
+        {
+            byte[] data = new byte[1] { 0x00 };
+            usbTxData(0, 0x00, 0x0000, data, data.Length);
+        }
+
+        public void get_wirelessInfo_request()
+        {
+
+        }
+
+        /// <summary>
+        /// Parses the info reply. Reaching this point ends polling, even when the PID does not
+        /// match. Multi-byte fields are little-endian; for example bytes 01 00 00 00 give PID 1.
+        /// </summary>
+        public void getsystemInfo(ref byte[] pData, byte devID)
+        {
+            stop_ReadInfo();
+
+            byte[] source = new byte[5];
+
+            if (devID == 0x00)
+            {
+                UInt32 tmpPID = (UInt32)(pData[0] | (pData[1] << 8) | (pData[2] << 16) | (pData[3] << 24));
+                Console.WriteLine("MCU1 pid=" + tmpPID.ToString("x4"));
+                // When the reported PID differs from the one given to the constructor, nothing is
+                // stored and no event is raised. Polling has already stopped, so the request is
+                // not sent again.
+                if (customerPID != tmpPID)
+                {
+                    mcu1Info.dfumode = false;
+                    return;
+                }
+
+                mcu1Info.pid = tmpPID;
+                mcu1Info.usbVID = (UInt16)(pData[29] | pData[30] << 8);
+                mcu1Info.usbPID = (UInt16)(pData[31] | pData[32] << 8);
+                mcu1Info.wilressConnected = false;
+                Array.Copy(pData, 6, source, 0, source.Length);
+                mcu1Info.mac = wanisharetoall.ToHexString(source);
+                // A nonzero byte 11 means chip 1 is in update mode. Bytes 4-5 are then stored as
+                // the bootloader version rather than the app version, and outgoing traffic
+                // switches to the update callback.
+                mcu1Info.dfumode = pData[11] > 0x00 ? true : false;
+                if (mcu1Info.dfumode)
+                {
+                    mcu1Info.dfuVersion = (UInt16)(pData[4] | (pData[5] << 8));
+                    usbIsDfuModeNow = true;
+                }
+                else
+                {
+                    mcu1Info.version = (UInt16)(pData[4] | (pData[5] << 8));
+                }
+
+                // Chip 2's record starts at offset 12 and uses the same layout as chip 1's. A PID
+                // of zero means no chip 2 is present.
+                int info_index = 12;
+
+                UInt32 tmpPID2 = (UInt32)(pData[info_index + 0] | (pData[info_index + 1] << 8) | (pData[info_index + 2] << 16) | (pData[info_index + 3] << 24));
+                Console.WriteLine("MCU2 pid=" + tmpPID2.ToString("x4"));
+                if (tmpPID2 == 0)
+                {
+                    mcu2Info.dfumode = false;
+                }
+                else
+                {
+                    mcu2Info.pid = (UInt32)(pData[info_index + 0] | (pData[info_index + 1] << 8) | (pData[info_index + 2] << 16) | (pData[info_index + 3] << 24));
+                    mcu2Info.usbVID = (UInt16)(pData[25] | pData[26] << 8);
+                    mcu2Info.usbPID = (UInt16)(pData[27] | pData[28] << 8);
+                    mcu2Info.dfumode = pData[info_index + 11] > 0x00 ? true : false;
+                    if (mcu2Info.dfumode == false)
+                    {
+                        mcu2Info.version = (UInt16)(pData[info_index + 4] | (pData[info_index + 5] << 8));
+                    }
+                    Array.Copy(pData, info_index + 6, source, 0, source.Length);
+                    mcu2Info.mac = wanisharetoall.ToHexString(source);
+                    // The wireless-link flag is read from the chip-2 record but stored on
+                    // mcu1Info.
+                    mcu1Info.wilressConnected = pData[info_index + 12] > 0x00 ? true : false;
+                }
+
+                // Raised without a null check, so eventsCallBack has to be assigned before any
+                // info reply arrives.
+                eventsCallBack(2, 1, mcu1Info.pid.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Builds a 64-byte frame. Byte 2 is 0x80 | length, so the length must stay below 128 and
+        /// the payload below 60 bytes to fit ahead of the check byte at 63.
+        /// </summary>
+        public void usbTxData(byte logDevice, byte cmdID, ushort bagIndex, byte[] pData, int length)
+        {
+            byte[] wData = new byte[64];
+
+            wData[0] = (byte)(cmdID | (logDevice << 5));
+            wData[1] = (byte)(bagIndex & 0xFF);
+            wData[2] = (byte)(0x80 | length);
+            Array.Copy(pData, 0, wData, 3, length);
+            wData[0] |= (0x00 << 5);
+            wData[63] = wanisharetoall.getPacketCrc(wData, 64);
+            if (usbIsDfuModeNow == true)
+            {
+                usbDfuTxDataCallback(wData, wData.Length);
+            }
+            else
+            {
+                usbAppTxDataCallback(wData, wData.Length);
+            }
+        }
+
+        /// <summary>
+        /// Chip-1 frames keep logical device 0 and get their check byte recomputed, because the
+        /// engine's frame is copied into a fresh 64-byte buffer first.
+        /// </summary>
+        private void onMcu1DfuTxDataCallback(byte[] data, int size)
+        {
+            byte[] wData = new byte[64];
+            Array.Copy(data, 0, wData, 0, size);
+            wData[0] |= (0x00 << 5);
+            wData[63] = wanisharetoall.getPacketCrc(wData, 64);
+            if (usbIsDfuModeNow == true)
+            {
+                usbDfuTxDataCallback(wData, wData.Length);
+            }
+            else
+            {
+                usbAppTxDataCallback(wData, wData.Length);
+            }
+        }
+
+        private void onEvnetCallback(int code, int type, String objString)
+        {
+            if (eventsCallBack != null)
+            {
+                eventsCallBack(code, type, objString);
+            }
+        }
+
+        /// <summary>
+        /// Chip-2 frames are tagged as logical device 1 and always go out through the app callback,
+        /// whatever the mode.
+        /// </summary>
+        private void onMcu2DfuTxDataCallback(byte[] data, int size)
+        {
+            byte[] wData = new byte[64];
+            Array.Copy(data, 0, wData, 0, size);
+            wData[0] |= (0x01 << 5);
+            wData[63] = wanisharetoall.getPacketCrc(wData, 64);
+            usbAppTxDataCallback(wData, wData.Length);
+        }
+
+        /// <summary>
+        /// Single-slot buffer: a second frame queued before OnMainProcess sends the first one
+        /// overwrites it.
+        /// </summary>
+        public void OnUsbTxDataCallback(byte[] pData, int length)
+        {
+            Array.Copy(pData, usbDataTxFifo, length);
+            usbDataTxLength = length;
+            usbDataTxFlag = true;
+        }
+
+        public void OnUsbRxDataCallback(object sender, EventArgs e)
+        {
+            Array.Copy(this.usbLib.usbReceiveDatabuffer, usbDataRxFifo, this.usbLib.usbReceiveDatasize);
+            usbDataRxLength = this.usbLib.usbReceiveDatasize;
+            usbDataRxFlag = true;
+        }
+
+        public void OnUsbConnectedCallback(object sender, EventArgs e)
+        {
+            usbDeviceAppConnectedState = 1;
+        }
+
+        public void OnUsbRemovedCallback(object sender, EventArgs e)
+        {
+            usbDeviceAppConnectedState = 2;
+        }
+
+        /// <summary>
+        /// Call this from the UI thread. USB events only set flags here, and the work happens in
+        /// this method. A send that succeeds leaves the tx flag set, so the same frame goes out
+        /// again on the next call; the flag is cleared only when usbSendData returns false.
+        /// </summary>
+        public void OnMainProcess()
+        {
+            if (usbDataTxFlag == true)
+            {
+                if (usbLib.usbSendData(usbDataTxFifo) == false)
+                {
+                    usbDataTxFlag = false;
+                }
+            }
+
+            if (usbDataRxFlag == true)
+            {
+                on_rxProcess(usbDataRxFifo, usbDataRxLength, false);
+                usbDataRxFlag = false;
+            }
+
+            if (usbDeviceAppConnectedState == 1)
+            {
+                usbDeviceAppConnectedState = 0;
+                OnConnected(false);
+            }
+            else if (usbDeviceAppConnectedState == 2)
+            {
+                usbDeviceAppConnectedState = 0;
+                onRemoved();
+            }
+        }
+
+        public void RegisterHandle(IntPtr handle)
+        {
+            usbPort.RegisterHandle(handle);
+        }
+
+        public void ParseMessages(ref Message m)
+        {
+            usbPort.ParseMessages(ref m);
+        }
+
+        public void CheckDevicePresentVIDPID()
+        {
+            usbPort.CheckDevicePresentVIDPID();
+        }
+
+    }
+}
