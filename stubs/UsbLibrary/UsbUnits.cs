@@ -1,6 +1,6 @@
 // Stand-in for the USB bus: the units that are plugged in, one a line in the text file named by
-// the environment variable USB_UNITS (default usb-units.txt in the working directory). The
-// README gives the line format.
+// the environment variable USB_UNITS (default usb-units.txt in the working directory); '#' starts
+// a comment. The README gives the line format.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -82,8 +82,8 @@ namespace UsbLibrary
             List<UsbUnit> now = new List<UsbUnit>();
             foreach (string raw in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
             {
-                string line = raw.Trim();
-                if (line == "" || line.StartsWith("#"))
+                string line = raw.Split('#')[0].Trim();
+                if (line == "")
                 {
                     continue;
                 }
@@ -111,10 +111,11 @@ namespace UsbLibrary
         internal static void Store(UsbUnit unit, string oldLine, bool restarted)
         {
             string[] lines = File.ReadAllLines(loadedPath);
-            int index = Array.FindIndex(lines, l => l.Trim() == oldLine);
+            int index = Array.FindIndex(lines, l => l.Split('#')[0].Trim() == oldLine);
             if (index >= 0)
             {
-                lines[index] = unit.Line;
+                int comment = lines[index].IndexOf('#');
+                lines[index] = unit.Line + (comment >= 0 ? "  " + lines[index].Substring(comment) : "");
                 File.WriteAllLines(loadedPath, lines);
             }
             if (restarted)
