@@ -106,7 +106,7 @@ namespace FirmwareUpdateApp.Tests
         public void BootloaderAndSoftDeviceAreWrittenBeforeTheApplication()
         {
             CUsbEvents events = Start("1915:0745:3 mcu1=a30,0100,0100,0 mcu2=a40,0105,0100,0",
-                "1915:0725:3 mcu1=6e1,0200,0200,6ad000 mcu2=6f0,0301,0100,0");
+                "1915:0725:3 mcu1=6e1,0200,0201,6ad000 mcu2=6f0,0301,0100,0");
             RunAll(events, (0x745, false, 0x0102), (0x725, false, 0x0203));
             var mouse = Unit(0x745).Mcu1;
             var dongle = Unit(0x725).Mcu1;
