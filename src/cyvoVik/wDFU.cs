@@ -624,6 +624,7 @@ namespace cyvoVik
             this.boothexDataSize = 0;
             this.dfu_startflag = this.dfu_doneflag = false;
             tx_Process_flag = false;
+            restartFromBootUpdate = false;
         }
         /// <summary>
         /// Returns the stored flag for a known PID, and false for any other PID.

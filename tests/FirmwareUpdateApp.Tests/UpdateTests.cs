@@ -118,15 +118,18 @@ namespace FirmwareUpdateApp.Tests
         [Fact]
         public void RestartDuringAnUpdateStartsTheUnitAgain()
         {
-            CUsbEvents events = Start(OldMouse);
+            CUsbEvents events = Start("1915:0745:3 mcu1=a30,0100,0100,0 mcu2=a40,0105,0100,0");
+            var mcu = Unit(0x745).Mcu1;
+            var bar = new List<int>();
             events.startAutoUpdate();
-            Assert.True(Pump(events, () => events.barStep > 20));
-            int written = Unit(0x745).Mcu1.Written.Count;
+            Assert.True(Pump(events, () => mcu.Bootloader == 0x0101 && events.barStep > 60));
+            int written = mcu.Written.Count;
             events.reStartFirmwareUpdate();
-            Assert.True(Pump(events, () => Unit(0x745).Mcu1.Written.Count < written, runs: 10));
-            Assert.True(Pump(events, () => events.finishFlag));
-            Assert.Equal(0x0102, Unit(0x745).Mcu1.Version);
-            Assert.Equal(AppSection(Properties.Resources.deviceMCU1), Unit(0x745).Mcu1.Written);
+            Assert.True(Pump(events, () => mcu.Written.Count < written, runs: 10));
+            Assert.True(Pump(events, () => events.finishFlag, () => bar.Add(events.barStep)));
+            Assert.All(bar, step => Assert.InRange(step, 0, 100));
+            Assert.Equal(0x0102, mcu.Version);
+            Assert.Equal(AppSection(Properties.Resources.deviceMCU1), mcu.Written);
         }
 
         [Fact]
