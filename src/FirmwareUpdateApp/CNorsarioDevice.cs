@@ -417,8 +417,8 @@ namespace FirmwareUpdateApp
 
         /// <summary>
         /// Call this from the UI thread. USB events only set flags here, and the work happens in
-        /// this method. A send that succeeds leaves the tx flag set, so the same frame goes out
-        /// again on the next call; the flag is cleared only when usbSendData returns false.
+        /// this method. usbSendData returns false once the frame is sent, and only then is the tx
+        /// flag cleared; a frame that could not be sent goes out again on the next call.
         /// </summary>
         public void OnMainProcess()
         {

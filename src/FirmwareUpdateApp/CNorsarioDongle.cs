@@ -427,8 +427,8 @@ namespace FirmwareUpdateApp
         }
 
         /// <summary>
-        /// Drains the flags set by USB events. The tx flag is cleared only when a send fails, so a
-        /// successful send repeats on the next call.
+        /// Drains the flags set by USB events. The tx flag is cleared once usbSendData returns
+        /// false (sent), so a frame that could not be sent repeats on the next call.
         /// </summary>
         public void OnMainProcess()
         {

@@ -24,9 +24,8 @@ namespace FirmwareUpdateApp
         public bool getHexInfo(UInt32 pid)
         {
             hexInfo.getDfuHexFileHeadInfo(hexfileData);
-            // Size is computed from the header, for example 74+1000+0+0+0+4 = 1078. It can exceed
-            // the real buffer length, and in that case the checksum loop would index past the
-            // buffer.
+            // Size is computed from the header, for example 74+1000+0+0+0+4 = 1078. An image shorter
+            // than that fails the check.
             hexfileSize = 74 + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
             // The low 4 bits of the PID are ignored, so PIDs 0x1230 to 0x123F all accept the same
             // image.
@@ -54,7 +53,7 @@ namespace FirmwareUpdateApp
         /// </summary>
         public bool check_hexFile(byte[] hexdata, int fileSize)
         {
-            if (fileSize <= 74)
+            if ((fileSize <= 74) || (fileSize > hexdata.Length))
             {
                 return false;
             }

@@ -322,7 +322,7 @@ namespace jalroRio
         {
             bool okflag = false;
             string fileName = filepath.Substring(filepath.LastIndexOf('\\') + 1);
-            fileName = fileName.Substring(filepath.LastIndexOf('/') + 1);
+            fileName = fileName.Substring(fileName.LastIndexOf('/') + 1);
             if(fileStr== "")
             {
                 return false;
@@ -350,7 +350,7 @@ namespace jalroRio
         {
             bool okflag = false;
             string fileName = filepath.Substring(filepath.LastIndexOf('\\') + 1);
-            fileName = fileName.Substring(filepath.LastIndexOf('/') + 1);
+            fileName = fileName.Substring(fileName.LastIndexOf('/') + 1);
             fileName = fileName.Remove(fileName.LastIndexOf('.'));
 
             if (fileStr == "")

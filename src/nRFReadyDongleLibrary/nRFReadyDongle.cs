@@ -63,7 +63,7 @@ namespace nRFReadyDongleLibrary
             pendingTX = true;
             if (usb.SpecifiedDevice == null)
             {
-                return false;
+                return true;
             }
             pendingTX = (!usb.SpecifiedDevice.SendData(txData));
             return pendingTX;
@@ -85,13 +85,12 @@ namespace nRFReadyDongleLibrary
 
         private void usb_OnSpecifiedDeviceRemoved(object sender, EventArgs e)
         {
-            // Raising these events without a null check throws unless a handler is attached.
-            Disconnected(this, new EventArgs());
+            Disconnected?.Invoke(this, new EventArgs());
         }
 
         private void usb_OnSpecifiedDeviceArrived(object sender, EventArgs e)
         {
-            Connected(this, new EventArgs());
+            Connected?.Invoke(this, new EventArgs());
         }
 
         /// <summary>
@@ -103,7 +102,7 @@ namespace nRFReadyDongleLibrary
         {
             this.usbReceiveDatasize = args.data.Length-1;
             Array.Copy(args.data, 1, this.usbReceiveDatabuffer, 0, usbReceiveDatasize);
-            On_usbDataReceive(this, new EventArgs());//global event, call slot
+            On_usbDataReceive?.Invoke(this, new EventArgs());//global event, call slot
         }
     }
 }

@@ -22,6 +22,33 @@ namespace FirmwareUpdateApp.Tests
             hex.hexfileData = image;
             Assert.False(hex.getHexInfo(0xA40));
             Assert.Null(hex.hexfileData);
+
+            image = Properties.Resources.deviceMcu2;
+            System.Array.Resize(ref image, image.Length - 10);
+            Assert.False(hex.readHexFromData(0xA40, image));
+        }
+
+        [Fact]
+        public void SendWithNoUnitIsNotSentAndPlugNeedsNoHandler()
+        {
+            Bench.Plug();
+            UsbLibrary.UsbHidPort port = new UsbLibrary.UsbHidPort { VendorId = 0x1915, ProductId = 0x745, PreferredInterface = 3 };
+            nRFReadyDongleLibrary.nRFReadyDongle usb = new nRFReadyDongleLibrary.nRFReadyDongle(port);
+            byte[] frame = new byte[64];
+            frame[63] = wanisharetoall.getPacketCrc(frame, 64);
+            Assert.True(usb.usbSendData(frame));
+
+            Bench.Plug(Bench.OldMouse);
+            port.CheckDevicePresentVIDPID();
+            Assert.False(usb.usbSendData(frame));
+        }
+
+        [Fact]
+        public void FileCheckTakesTheNameAfterEitherSeparator()
+        {
+            string text = "data";
+            Assert.True(wanisharetoall.check_fileMD5(@"C:\a/b\name.txt", text + "%" + wanisharetoall.get_md5("name" + text, "43143219978mzda900.zip")));
+            Assert.True(wanisharetoall.check_hexFileMD5(@"C:\a/b\n.hex", text + "%" + wanisharetoall.get_md5("n.hex" + text, "tjrmwuqpmrpdlkfdspsm")));
         }
 
         static byte[] InfoReply(uint pid)
