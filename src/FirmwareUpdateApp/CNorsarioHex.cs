@@ -24,8 +24,8 @@ namespace FirmwareUpdateApp
         public bool getHexInfo(UInt32 pid)
         {
             hexInfo.getDfuHexFileHeadInfo(hexfileData);
-            // Size is computed from the header, for example 74+1000+0+0+0+4 = 1078. An image shorter
-            // than that fails the check.
+            // Size is computed from the header, for example 74+1000+0+0+0+4 = 1078. An image
+            // shorter than that fails the check.
             hexfileSize = 74 + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
             // The low 4 bits of the PID are ignored, so PIDs 0x1230 to 0x123F all accept the same
             // image.
