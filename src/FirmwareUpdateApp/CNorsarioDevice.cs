@@ -117,8 +117,8 @@ namespace FirmwareUpdateApp
         {
             Array.Copy(usbData, 0, usbDataRevceiveBuffer, 0, size);
 
-            byte[] info = new byte[59];
-            byte devID;
+            byte[] info = new byte[wanidef.USBDEVICEPACKKET_MAXSIZE];
+            byte commandID;
             byte logDev;
 
             if (false == wanisharetoall.isPacketRight(ref (usbDataRevceiveBuffer), size))
@@ -126,10 +126,10 @@ namespace FirmwareUpdateApp
                 return;
             }
             logDev = (byte)((usbDataRevceiveBuffer[0] >> 5) & 0x03);
-            devID = (byte)((usbDataRevceiveBuffer[0]) & 0x1F);
-            if (logDev == 0x00)
+            commandID = (byte)((usbDataRevceiveBuffer[0]) & 0x1F);
+            if (logDev == (byte)wanidef.LOG_DEVICE_t.USB_SELF_DEVICE)
             {
-                if (devID == 0x00)
+                if (commandID == (byte)wanidef.DRIVER_CMD_T.DRIVER_SYSTEM_CMD)
                 {
                     // Only an info reply whose byte 3 is zero is parsed; its 59-byte payload
                     // begins at byte 4.
@@ -149,7 +149,7 @@ namespace FirmwareUpdateApp
                     }
                 }
             }
-            else if (logDev == 0x01)
+            else if (logDev == (byte)wanidef.LOG_DEVICE_t.MCU2_DEVICE)
             {
                 if (mcu2Dfu != null)
                 {
@@ -192,7 +192,7 @@ namespace FirmwareUpdateApp
         {
             stop_ReadInfo();
 
-            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, 59, 1);
+            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, wanidef.USBDEVICEPACKKET_MAXSIZE, 1);
 
         }
 
@@ -200,7 +200,7 @@ namespace FirmwareUpdateApp
         {
             stop_ReadInfo();
 
-            return mcu2Dfu.dfu_Start(mcu2Info.pid, norsarioHex, 59, 2);
+            return mcu2Dfu.dfu_Start(mcu2Info.pid, norsarioHex, wanidef.USBDEVICEPACKKET_MAXSIZE, 2);
 
         }
 
@@ -250,13 +250,13 @@ namespace FirmwareUpdateApp
         /// Parses the info reply. Reaching this point ends polling, even when the PID does not
         /// match. Multi-byte fields are little-endian; for example bytes 01 00 00 00 give PID 1.
         /// </summary>
-        public void getsystemInfo(ref byte[] pData, byte devID)
+        public void getsystemInfo(ref byte[] pData, byte logDevice)
         {
             stop_ReadInfo();
 
             byte[] source = new byte[5];
 
-            if (devID == 0x00)
+            if (logDevice == (byte)wanidef.LOG_DEVICE_t.USB_SELF_DEVICE)
             {
                 UInt32 tmpPID = (UInt32)(pData[0] | (pData[1] << 8) | (pData[2] << 16) | (pData[3] << 24));
                 Console.WriteLine("MCU1 pid=" + tmpPID.ToString("x4"));
@@ -318,7 +318,7 @@ namespace FirmwareUpdateApp
 
                 // Raised without a null check, so eventsCallBack has to be assigned before any
                 // info reply arrives.
-                eventsCallBack(2, 1, mcu1Info.pid.ToString());
+                eventsCallBack((int)wanidef.EVENTCODE.GET_USB_DEVICE_INFO_EVENT, 1, mcu1Info.pid.ToString());
             }
         }
 

@@ -108,8 +108,8 @@ namespace FirmwareUpdateApp
         {
             Array.Copy(usbData, 0, usbDataRevceiveBuffer, 0, size);
 
-            byte[] info = new byte[59];
-            byte devID;
+            byte[] info = new byte[wanidef.USBDONGLEPACKKET_MAXSIZE];
+            byte commandID;
             byte logDev;
 
             if (false == wanisharetoall.isPacketRight(ref (usbDataRevceiveBuffer), size))
@@ -117,10 +117,10 @@ namespace FirmwareUpdateApp
                 return;
             }
             logDev = (byte)((usbDataRevceiveBuffer[0] >> 5) & 0x03);
-            devID = (byte)((usbDataRevceiveBuffer[0]) & 0x1F);
-            if (logDev == 0x00)
+            commandID = (byte)((usbDataRevceiveBuffer[0]) & 0x1F);
+            if (logDev == (byte)wanidef.LOG_DEVICE_t.USB_SELF_DEVICE)
             {
-                if (devID == 0x00)
+                if (commandID == (byte)wanidef.DRIVER_CMD_T.DRIVER_SYSTEM_CMD)
                 {
                     if ((usbDataRevceiveBuffer[3]) == 0)
                     {
@@ -140,7 +140,7 @@ namespace FirmwareUpdateApp
                     }
                 }
             }
-            else if (logDev == 0x01)
+            else if (logDev == (byte)wanidef.LOG_DEVICE_t.MCU2_DEVICE)
             {
                 if (mcu2Dfu != null)
                 {
@@ -179,7 +179,7 @@ namespace FirmwareUpdateApp
         {
             stop_ReadInfo();
 
-            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, 59, 1);
+            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, wanidef.USBDONGLEPACKKET_MAXSIZE, 1);
 
         }
 
@@ -187,7 +187,7 @@ namespace FirmwareUpdateApp
         {
             stop_ReadInfo();
 
-            return mcu2Dfu.dfu_Start(mcu2Info.pid, norsarioHex, 59, 2);
+            return mcu2Dfu.dfu_Start(mcu2Info.pid, norsarioHex, wanidef.USBDONGLEPACKKET_MAXSIZE, 2);
 
         }
 
@@ -254,13 +254,13 @@ namespace FirmwareUpdateApp
         /// Stops polling before it checks anything, so a PID mismatch also ends polling. Fields are
         /// little-endian.
         /// </summary>
-        public void getsystemInfo(ref byte[] pData, byte devID)
+        public void getsystemInfo(ref byte[] pData, byte logDevice)
         {
             stop_ReadInfo();
 
             byte[] source = new byte[5];
 
-            if (devID == 0x00)
+            if (logDevice == (byte)wanidef.LOG_DEVICE_t.USB_SELF_DEVICE)
             {
                 UInt32 tmpPID = (UInt32)(pData[0] | (pData[1] << 8) | (pData[2] << 16) | (pData[3] << 24));
                 Console.WriteLine("pid=" + tmpPID.ToString("x4"));
@@ -316,7 +316,7 @@ namespace FirmwareUpdateApp
 
                 // Event code 3 marks a dongle reply, where the device class uses 2. There is no
                 // null check here.
-                eventsCallBack(3, 1, mcu1Info.pid.ToString());
+                eventsCallBack((int)wanidef.EVENTCODE.GET_USB_DONGLE_INFO_EVENT, 1, mcu1Info.pid.ToString());
             }
         }
 

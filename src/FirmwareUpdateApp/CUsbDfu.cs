@@ -185,12 +185,12 @@ namespace FirmwareUpdateApp
             this.usbTxData((byte)jalroRio.wanidef.LOG_DEVICE_t.USB_SELF_DEVICE, (byte)jalroRio.wanidef.DRIVER_CMD_T.DRIVER_SYSTEM_CMD, 0, wniUsbPackData, wniUsbPackData.Length);
         }
 
-        public void getsystemInfo(ref byte[] pData, byte devID)
+        public void getsystemInfo(ref byte[] pData, byte logDevice)
         {
             this.stop_ReadInfo();
 
             byte[] systenInfo = new byte[5];
-            if (devID == 0)
+            if (logDevice == (byte)jalroRio.wanidef.LOG_DEVICE_t.USB_SELF_DEVICE)
             {
                 uint pid;
                 bool dfuFlag;

@@ -70,68 +70,68 @@ namespace FirmwareUpdateApp
 			this.barStep = 0;
 
 			/* load the device firmware info */
-			norsarioMcu1Hex.loadHexFileInfo(2608, ref deviceMcu1HexInfo);
+			norsarioMcu1Hex.loadHexFileInfo(wanidef.DEVICE_MCU1_PID, ref deviceMcu1HexInfo);
 			// The number given to loadHexFileInfo is the same one that each unit object below
 			// receives as its first argument and later compares with mcu1Info.pid. That number is
 			// how a bundled image is paired with a unit.
-			norsarioMcu1Hex.loadHexFileInfo(2624, ref deviceMcu2HexInfo);
+			norsarioMcu1Hex.loadHexFileInfo(wanidef.DEVICE_MCU2_PID, ref deviceMcu2HexInfo);
 
 			/* load the dongle firmware info */
-			norsarioMcu1Hex.loadHexFileInfo(1761, ref dongleMcu1HexInfo);
-			// Dongle1 and Dongle2 load their MCU2 info with the same key, 1776, so both read the
+			norsarioMcu1Hex.loadHexFileInfo(wanidef.DONGLE_MCU1_PID, ref dongleMcu1HexInfo);
+			// Dongle1 and Dongle2 load their MCU2 info with the same key, 0x6f0, so both read the
 			// same image header.
-			norsarioMcu1Hex.loadHexFileInfo(1776, ref dongleMcu2HexInfo);
-			norsarioMcu1Hex.loadHexFileInfo(1763, ref dongle2Mcu1HexInfo);
-			norsarioMcu1Hex.loadHexFileInfo(1776, ref dongle2Mcu2HexInfo);
-			norsarioMcu1Hex.loadHexFileInfo(1792, ref norDongleMcu1HexInfo);
+			norsarioMcu1Hex.loadHexFileInfo(wanidef.DONGLE_MCU2_PID, ref dongleMcu2HexInfo);
+			norsarioMcu1Hex.loadHexFileInfo(wanidef.DONGLE2_MCU1_PID, ref dongle2Mcu1HexInfo);
+			norsarioMcu1Hex.loadHexFileInfo(wanidef.DONGLE2_MCU2_PID, ref dongle2Mcu2HexInfo);
+			norsarioMcu1Hex.loadHexFileInfo(wanidef.NORDONGLE_PID, ref norDongleMcu1HexInfo);
 
-			norsarioDevice = new CNorsarioDevice(2608,
-										 6421,
-										 1861,
-										 3);
+			norsarioDevice = new CNorsarioDevice(wanidef.DEVICE_MCU1_PID,
+										 wanidef.DEVICE_MCU1_USB_VID,
+										 wanidef.DEVICE_MCU1_USB_PID,
+										 wanidef.USB_DATA_INTERFACE);
 
 			norsarioDevice.eventsCallBack += new CNorsarioDevice.onEventsCallBack_T(OnEventsCallBack);
 			// The presence check runs only after the callback is attached. An event raised during
 			// the check can then already reach OnEventsCallBack.
 			norsarioDevice.CheckDevicePresentVIDPID();
 
-			norsarioNorDongle = new CNorsarioDongle(1792,
-											6421,
-											1827,
-											3);
+			norsarioNorDongle = new CNorsarioDongle(wanidef.NORDONGLE_PID,
+											wanidef.NORDONGLE_MCU1_USB_VID,
+											wanidef.NORDONGLE_MCU1_USB_PID,
+											wanidef.USB_DATA_INTERFACE);
 			norsarioNorDongle.eventsCallBack += new CNorsarioDongle.onEventsCallBack_T(OnEventsCallBack);
 			norsarioNorDongle.CheckDevicePresentVIDPID();
 
-			norsarioDongle1 = new CNorsarioDongle(1761,
-										  6421,
-										  1829,
-										  3);
+			norsarioDongle1 = new CNorsarioDongle(wanidef.DONGLE_MCU1_PID,
+										  wanidef.DONGLE_MCU1_USB_VID,
+										  wanidef.DONGLE_MCU1_USB_PID,
+										  wanidef.USB_DATA_INTERFACE);
 			norsarioDongle1.eventsCallBack += new CNorsarioDongle.onEventsCallBack_T(OnEventsCallBack);
 			norsarioDongle1.CheckDevicePresentVIDPID();
 
-			norsarioDongle2 = new CNorsarioDongle(1763,
-										  6421,
-										  1844,
-										  3);
+			norsarioDongle2 = new CNorsarioDongle(wanidef.DONGLE2_MCU1_PID,
+										  wanidef.DONGLE2_MCU1_USB_VID,
+										  wanidef.DONGLE2_MCU1_USB_PID,
+										  wanidef.USB_DATA_INTERFACE);
 			norsarioDongle2.eventsCallBack += new CNorsarioDongle.onEventsCallBack_T(OnEventsCallBack);
 			norsarioDongle2.CheckDevicePresentVIDPID();
 
-			norDongleDFU = new CUsbDfu(6421,
-									   2083,
-									   3);
+			norDongleDFU = new CUsbDfu(wanidef.NORDONGLE_MCU1_DFUUSB_VID,
+									   wanidef.NORDONGLE_MCU1_DFUUSB_PID,
+									   wanidef.USB_DATA_INTERFACE);
 
 			norDongleDFU.eventsCallBack += new CUsbDfu.onEventsCallBack_T(OnEventsCallBack);
 			norDongleDFU.CheckDevicePresentVIDPID();
 
-			dongle1DFU = new CUsbDfu(6421,
-									 2084,
-									 3);
+			dongle1DFU = new CUsbDfu(wanidef.DONGLE_MCU1_DFUUSB_VID,
+									 wanidef.DONGLE_MCU1_DFUUSB_PID,
+									 wanidef.USB_DATA_INTERFACE);
 			dongle1DFU.eventsCallBack += new CUsbDfu.onEventsCallBack_T(OnEventsCallBack);
 			dongle1DFU.CheckDevicePresentVIDPID();
 
-			deviceDFU = new CUsbDfu(6421,
-									1864,
-									3);
+			deviceDFU = new CUsbDfu(wanidef.DEVICE_MCU1_DFUUSB_VID,
+									wanidef.DEVICE_MCU1_DFUUSB_PID,
+									wanidef.USB_DATA_INTERFACE);
 			deviceDFU.eventsCallBack += new CUsbDfu.onEventsCallBack_T(OnEventsCallBack);
 			deviceDFU.CheckDevicePresentVIDPID();
 
@@ -354,21 +354,21 @@ namespace FirmwareUpdateApp
 		{
 			switch(eventsCode)
 			{
-				case 2:
+				case (int)wanidef.EVENTCODE.GET_USB_DEVICE_INFO_EVENT:
 					if (dfuStartFlag)
 						FirmwareUpdateProcess();
 					print_log("");
 					break;
-				case 3:
+				case (int)wanidef.EVENTCODE.GET_USB_DONGLE_INFO_EVENT:
 					if (dfuStartFlag)
 						FirmwareUpdateProcess();
 					print_log("");
 					break;
-				case 4:
+				case (int)wanidef.EVENTCODE.GET_USB_DFU_INFO_EVENT:
 					// eventsMessage is expected to hold a decimal pid here. uint.Parse throws on
 					// any other text.
 					uint pid = uint.Parse(eventsMessage);
-					if (pid == 2608)
+					if (pid == wanidef.DEVICE_MCU1_PID)
 					{
 						norsarioDevice.mcu1Info.pid = pid;
 						// The unit's application is gone and it now shows up under a different USB
@@ -376,17 +376,17 @@ namespace FirmwareUpdateApp
 						// units with this flag, so the DFU objects handle them instead.
 						norsarioDevice.dfuInAnotherUSBFlag = true;
 					}
-					if(pid == 1792)
+					if(pid == wanidef.NORDONGLE_PID)
 					{
 						norsarioNorDongle.mcu1Info.pid = pid;
 						norsarioNorDongle.dfuInAnotherUSBFlag = true;
 					}
-					if (pid == 1761)
+					if (pid == wanidef.DONGLE_MCU1_PID)
 					{
 						norsarioDongle1.mcu1Info.pid = pid;
 						norsarioDongle1.dfuInAnotherUSBFlag = true;
 					}
-					if (pid == 1763)
+					if (pid == wanidef.DONGLE2_MCU1_PID)
 					{
 						norsarioDongle2.mcu1Info.pid = pid;
 						norsarioDongle2.dfuInAnotherUSBFlag = true;
@@ -395,7 +395,7 @@ namespace FirmwareUpdateApp
 						FirmwareUpdateProcess();
 					print_log("");
 					break;
-				case 14:
+				case (int)wanidef.EVENTCODE.DFU_START_EVENT:
 					if(updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_AUTO)
 					{
 						if (eventsMessage == "4")
@@ -443,18 +443,18 @@ namespace FirmwareUpdateApp
 					
 					print_log("");
 					break;
-				case 15:
+				case (int)wanidef.EVENTCODE.DFU_UPDATING_EVENT:
 					string[] tmpStr = eventsMessage.Split('#');
 					// Only the field before the first '#' is used. Int32.Parse throws if that
 					// field is not numeric.
 					dfu_updating_Codetype = Int32.Parse(tmpStr[0]);
 					print_log("");
 					break;
-				case 16:
+				case (int)wanidef.EVENTCODE.DFU_STEP_EVENT:
 					int pos = Int32.Parse(eventsMessage);
 					setBarPos(pos);
 					break;
-				case 17:
+				case (int)wanidef.EVENTCODE.DFU_END_EVENT:
 					dfu_updating_Codetype = 0;
 
 					string[] tmpStr1 = eventsMessage.Split('#');
@@ -489,13 +489,13 @@ namespace FirmwareUpdateApp
 					}
 
 					break;
-				case 18:
+				case (int)wanidef.EVENTCODE.DFU_FAIL_EVENT:
 					break;
-				case 19:
+				case (int)wanidef.EVENTCODE.DFU_TIMEOUT:
 					break;
-				case 20:
+				case (int)wanidef.EVENTCODE.DFU_APPVERSION:
 					break;
-				case 21:
+				case (int)wanidef.EVENTCODE.DFU_WIRELESS_INTO_DFU:
 					break;
 				default:
 					break;

@@ -1,7 +1,6 @@
 using System;
 using jalroRio;
 using static jalroRio.wanidef;
-using static cyvoVik.wDFU;
 
 namespace cyvoVik
 {
@@ -223,7 +222,7 @@ namespace cyvoVik
                         {
                             byte[] mac = new byte[5];
                             Array.Copy(payLoads, 2, mac, 0, mac.Length);
-                            this.onEventsCallBack(21, (int)dfu_type, wanisharetoall.ToHexString(mac));
+                            this.onEventsCallBack((int)EVENTCODE.DFU_WIRELESS_INTO_DFU, (int)dfu_type, wanisharetoall.ToHexString(mac));
                         }
                         else
                         {
@@ -277,7 +276,7 @@ namespace cyvoVik
                                 // divide by zero.
                                 loadingBar_init((int)(hexfileTotalcount / flash_update_bagMaxSize));
                             }
-                            this.onEventsCallBack(14, (int)dfu_type, hexfileType.ToString());
+                            this.onEventsCallBack((int)EVENTCODE.DFU_START_EVENT, (int)dfu_type, hexfileType.ToString());
                         }
                     }
                     else if (payLoads[0] == 0x06)
@@ -296,7 +295,7 @@ namespace cyvoVik
                             dfu_step = dfu_step_t.DFU_APP_UPDATING;
                             string typestring = "1#";
                             typestring += wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.app_version);
-                            this.onEventsCallBack(15, (int)dfu_type, typestring);
+                            this.onEventsCallBack((int)EVENTCODE.DFU_UPDATING_EVENT, (int)dfu_type, typestring);
                         }
                     }
                     else if (payLoads[0] == 0x07)
@@ -310,7 +309,7 @@ namespace cyvoVik
                             dfu_doneflag = true;
                             string typestring = "1#";
                             typestring += wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.app_version);
-                            this.onEventsCallBack(17, (int)dfu_type, (typestring + "#" + hexfileType.ToString()));
+                            this.onEventsCallBack((int)EVENTCODE.DFU_END_EVENT, (int)dfu_type, (typestring + "#" + hexfileType.ToString()));
                         }
                     }
                     else if (payLoads[0] == 0x03)
@@ -320,7 +319,7 @@ namespace cyvoVik
                             dfu_step = dfu_step_t.DFU_SOFTDEVICE_UPDATING;
                             string typestring = "2#";
                             typestring += wanisharetoall.get_versionString((ushort)hexFileHeadInfo.sd_version);
-                            this.onEventsCallBack(15, (int)dfu_type, typestring);
+                            this.onEventsCallBack((int)EVENTCODE.DFU_UPDATING_EVENT, (int)dfu_type, typestring);
                         }
                     }
                     else if (payLoads[0] == 0x04)
@@ -335,7 +334,7 @@ namespace cyvoVik
                             dfu_step = dfu_step_t.DFU_BOOTLOADER_UPDATING;
                             string typestring = "3#";
                             typestring += wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.bl_version);
-                            this.onEventsCallBack(15, (int)dfu_type, typestring);
+                            this.onEventsCallBack((int)EVENTCODE.DFU_UPDATING_EVENT, (int)dfu_type, typestring);
                         }
                     }
                     else if (payLoads[0] == 0x05)
@@ -351,11 +350,11 @@ namespace cyvoVik
                                 restartFromBootUpdate = true;
                                 dfu_step = dfu_step_t.DFU_START;
                                 string typestring = "2#" + wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.bl_version);
-                                this.onEventsCallBack(17, (int)dfu_type, (typestring + "#" + hexfileType.ToString()));
+                                this.onEventsCallBack((int)EVENTCODE.DFU_END_EVENT, (int)dfu_type, (typestring + "#" + hexfileType.ToString()));
                             }
                             else if (payLoads[1] == 0x04)
                             {
-                                this.onEventsCallBack(18, (int)dfu_type, "DFU_BOOTLOADER Faile");
+                                this.onEventsCallBack((int)EVENTCODE.DFU_FAIL_EVENT, (int)dfu_type, "DFU_BOOTLOADER Faile");
                             }
                         }
                     }
@@ -502,7 +501,7 @@ namespace cyvoVik
                 }
                 else
                 {
-                    this.onEventsCallBack(12, (int)dfu_type, "");
+                    this.onEventsCallBack((int)EVENTCODE.DFU_HEXERROR_EVENT, (int)dfu_type, "");
                     return false;
                 }
             }
@@ -528,7 +527,7 @@ namespace cyvoVik
                     return true;
                 }
             }
-            this.onEventsCallBack(12, (int)dfu_type, "");
+            this.onEventsCallBack((int)EVENTCODE.DFU_HEXERROR_EVENT, (int)dfu_type, "");
             return false;
         }
 
@@ -574,9 +573,9 @@ namespace cyvoVik
             {
                 this.apphexData[i] = 0xFF;
             }
-            // The application data starts at offset 0x4A (74), after the header, and the soft
-            // device and bootloader follow it. This matches the 74 used below.
-            Array.Copy(this.hexfile, 0x4a, this.apphexData, 0, apphexDataSize);
+            // The application data starts after the header, and the soft device and bootloader
+            // follow it.
+            Array.Copy(this.hexfile, HEX_HEAD_SIZE, this.apphexData, 0, apphexDataSize);
 
             if (hexFileHeadInfo.sd_size > 0 || hexFileHeadInfo.bl_size > 0)
             {
@@ -588,7 +587,7 @@ namespace cyvoVik
                 }
                 // boothexData holds the soft device first and then the bootloader; the bootloader
                 // sender skips sd_size bytes to reach its part.
-                Array.Copy(this.hexfile, (74 + apphexDataSize), this.boothexData, 0, boothexDataSize);
+                Array.Copy(this.hexfile, (HEX_HEAD_SIZE + apphexDataSize), this.boothexData, 0, boothexDataSize);
             }
             return true;
         }
@@ -631,31 +630,31 @@ namespace cyvoVik
         /// </summary>
         public bool readBootloaderUpdateFlag(uint pid)
         {
-            if (pid == 0x6E1)
+            if (pid == DONGLE_MCU1_PID)
             {
                 return dongle1Mcu1Flag;
             }
-            else if (pid == 0x6F0)
+            else if (pid == DONGLE_MCU2_PID)
             {
                 return dongle1Mcu2Flag;
             }
-            else if (pid == 0x6E3)
+            else if (pid == DONGLE2_MCU1_PID)
             {
                 return dongle2Mcu1Flag;
             }
-            else if (pid == 0x6F0)
+            else if (pid == DONGLE2_MCU2_PID)
             {
                 return dongle2Mcu2Flag;
             }
-            else if (pid == 0x700)
+            else if (pid == NORDONGLE_PID)
             {
                 return dongle1KMcu1Flag;
             }
-            else if (pid == 0xa30)
+            else if (pid == DEVICE_MCU1_PID)
             {
                 return deviceMcu1Flag;
             }
-            else if (pid == 0xa40)
+            else if (pid == DEVICE_MCU2_PID)
             {
                 return deviceMcu2Flag;
             }
@@ -920,7 +919,7 @@ namespace cyvoVik
             // This divides by bar_max, so loadingBar_init must have set a value that is not zero.
             // The result is passed both as the event code argument and as text.
             int process = bar_index * 100 / bar_max;
-            this.onEventsCallBack(16, (int)process, process.ToString());
+            this.onEventsCallBack((int)EVENTCODE.DFU_STEP_EVENT, process, process.ToString());
         }
     }
 }
