@@ -26,7 +26,7 @@ namespace FirmwareUpdateApp
             hexInfo.getDfuHexFileHeadInfo(hexfileData);
             // Size is computed from the header, for example 74+1000+0+0+0+4 = 1078. An image
             // shorter than that fails the check.
-            hexfileSize = 74 + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
+            hexfileSize = wanidef.HEX_HEAD_SIZE + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
             // The low 4 bits of the PID are ignored, so PIDs 0x1230 to 0x123F all accept the same
             // image.
             if ((pid & 0xFFFFFFF0) == hexInfo.hexPID)
@@ -53,40 +53,28 @@ namespace FirmwareUpdateApp
         /// </summary>
         public bool check_hexFile(byte[] hexdata, int fileSize)
         {
-            if ((fileSize <= 74) || (fileSize > hexdata.Length))
+            if ((fileSize <= wanidef.HEX_HEAD_SIZE) || (fileSize > hexdata.Length))
             {
                 return false;
             }
             uint sum = 0;
-            int headCheck;
             UInt32 head_sum = 0;
             UInt32 head_crc = 0;
-            UInt32 file_check;
             for (int count = 0; count < fileSize - 4; count++)
             {
                 sum += hexdata[count];
             }
-            sum &= 0xFFFFFFFF;
-            headCheck = 0;
-            head_sum = 0;
-            for (headCheck = 0; headCheck < 74; ++headCheck)
+            for (int headCheck = 0; headCheck < wanidef.HEX_HEAD_SIZE; ++headCheck)
             {
-                head_sum += (hexdata[headCheck]);
+                head_sum += hexdata[headCheck];
             }
-            head_sum &= 0xFFFFFFFF;
-            head_crc = 0;
             for (int count = 0; count < (fileSize - 4); count++)
             {
-                head_crc += (((UInt32)((((UInt32)(((((byte)count) & 0xFF) ^ (hexdata[count])))) & 0xFF))) & 0xFFFFFFFF);
-                head_crc &= (0xFFFFFFFF);
+                head_crc += (UInt32)((byte)count ^ hexdata[count]);
             }
-            head_crc &= 0xFFFFFFFF;
             sum += head_sum;
-            sum &= 0xFFFFFFFF;
             sum ^= head_crc;
-            sum &= 0xFFFFFFFF;
-            file_check = BitConverter.ToUInt32(hexdata, fileSize - 4);
-            return (sum == file_check) ? true : false;
+            return sum == BitConverter.ToUInt32(hexdata, fileSize - 4);
         }
 
         /// <summary>
@@ -107,7 +95,7 @@ namespace FirmwareUpdateApp
             clearHexInfo();
 
             hexInfo.getDfuHexFileHeadInfo(pHexData);
-            hexfileSize = 74 + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
+            hexfileSize = wanidef.HEX_HEAD_SIZE + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
             if ((pid & 0xFFFFFFF0) == hexInfo.hexPID)
             {
                 if (check_hexFile(pHexData, hexfileSize) == true)
@@ -130,7 +118,7 @@ namespace FirmwareUpdateApp
         public bool loadHexFileInfo(UInt32 pid, ref wanidef.dfu_file_head_t info)
         {
             byte[] pHexData = wanidef.get_hexBinData(pid);
-            if ((pHexData != null) && (pHexData.Length > 74))
+            if ((pHexData != null) && (pHexData.Length > wanidef.HEX_HEAD_SIZE))
             {
                 info.getDfuHexFileHeadInfo(pHexData);
                 return true;
