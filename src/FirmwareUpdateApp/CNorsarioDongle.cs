@@ -42,7 +42,7 @@ namespace FirmwareUpdateApp
         private Boolean usbDataRxFlag;
         private int usbDataRxLength;
         private byte[] usbDataRxFifo = new byte[64];
-        private byte[] usbDataRevceiveBuffer = new byte[64];
+        private byte[] usbDataReceiveBuffer = new byte[64];
         public UsbLibrary.UsbHidPort usbPort = new UsbLibrary.UsbHidPort();
 
         public CNorsarioDongle(uint pid, int usbVID, int usbPID, int usbInterface)
@@ -55,14 +55,14 @@ namespace FirmwareUpdateApp
             mcu2Info.pid = 0;
             mcu1Dfu = new wDFU();
             mcu1Dfu.usbTxDataCallback += new wDFU.usbTxDataCallback_T(onMcu1DfuTxDataCallback);
-            mcu1Dfu.onEventsCallBack += new wDFU.onEventsCallBack_T(onEvnetCallback);
+            mcu1Dfu.onEventsCallBack += new wDFU.onEventsCallBack_T(onEventCallback);
             mcu2Dfu = new wDFU();
             mcu2Dfu.usbTxDataCallback += new wDFU.usbTxDataCallback_T(onMcu2DfuTxDataCallback);
-            mcu2Dfu.onEventsCallBack += new wDFU.onEventsCallBack_T(onEvnetCallback);
+            mcu2Dfu.onEventsCallBack += new wDFU.onEventsCallBack_T(onEventCallback);
             readInfoFlag = false;
             readInfoTimer_Enable = false;
             Array.Clear(ag_usb_rng, 0, ag_usb_rng.Length);
-            Array.Clear(usbDataRevceiveBuffer, 0, usbDataRevceiveBuffer.Length);
+            Array.Clear(usbDataReceiveBuffer, 0, usbDataReceiveBuffer.Length);
             usbPort.VendorId = usbVID;
             usbPort.ProductId = usbPID;
             usbPort.DFU_Flag = true;
@@ -78,7 +78,7 @@ namespace FirmwareUpdateApp
         }
 
 
-        public void onTimerEvnet()
+        public void onTimerEvent()
         {
             if (readInfoTimer_Enable == true)
             {
@@ -91,11 +91,11 @@ namespace FirmwareUpdateApp
             {
                 if (mcu1Dfu != null)
                 {
-                    mcu1Dfu.onTimerEvnet();
+                    mcu1Dfu.onTimerEvent();
                 }
                 if (mcu2Dfu != null)
                 {
-                    mcu2Dfu.onTimerEvnet();
+                    mcu2Dfu.onTimerEvent();
                 }
             }
         }
@@ -106,27 +106,27 @@ namespace FirmwareUpdateApp
         /// </summary>
         public void on_rxProcess(byte[] usbData, int size, bool fromDfu)
         {
-            Array.Copy(usbData, 0, usbDataRevceiveBuffer, 0, size);
+            Array.Copy(usbData, 0, usbDataReceiveBuffer, 0, size);
 
             byte[] info = new byte[wanidef.USBDONGLEPACKKET_MAXSIZE];
             byte commandID;
             byte logDev;
 
-            if (false == wanisharetoall.isPacketRight(ref (usbDataRevceiveBuffer), size))
+            if (false == wanisharetoall.isPacketRight(ref (usbDataReceiveBuffer), size))
             {
                 return;
             }
-            logDev = (byte)((usbDataRevceiveBuffer[0] >> 5) & 0x03);
-            commandID = (byte)((usbDataRevceiveBuffer[0]) & 0x1F);
+            logDev = (byte)((usbDataReceiveBuffer[0] >> 5) & 0x03);
+            commandID = (byte)((usbDataReceiveBuffer[0]) & 0x1F);
             if (logDev == (byte)wanidef.LOG_DEVICE_t.USB_SELF_DEVICE)
             {
                 if (commandID == (byte)wanidef.DRIVER_CMD_T.DRIVER_SYSTEM_CMD)
                 {
-                    if ((usbDataRevceiveBuffer[3]) == 0)
+                    if ((usbDataReceiveBuffer[3]) == 0)
                     {
                         // The 59-byte info payload begins after the 4-byte header, provided status
                         // byte 3 is zero.
-                        Array.Copy(usbDataRevceiveBuffer, 4, info, 0, info.Length);
+                        Array.Copy(usbDataReceiveBuffer, 4, info, 0, info.Length);
                         getsystemInfo(ref info, logDev);
                     }
                 }
@@ -136,7 +136,7 @@ namespace FirmwareUpdateApp
                     // only if chip 1 reported update mode.
                     if (((mcu1Info.dfumode == true) && fromDfu == true) || fromDfu == false)
                     {
-                        mcu1Dfu.rx_Process(usbDataRevceiveBuffer, size);
+                        mcu1Dfu.rx_Process(usbDataReceiveBuffer, size);
                     }
                 }
             }
@@ -144,7 +144,7 @@ namespace FirmwareUpdateApp
             {
                 if (mcu2Dfu != null)
                 {
-                    mcu2Dfu.rx_Process(usbDataRevceiveBuffer, size);
+                    mcu2Dfu.rx_Process(usbDataReceiveBuffer, size);
                 }
             }
         }
@@ -273,7 +273,7 @@ namespace FirmwareUpdateApp
                 mcu1Info.pid = tmpPID;
                 mcu1Info.usbVID = (UInt16)(pData[29] | pData[30] << 8);
                 mcu1Info.usbPID = (UInt16)(pData[31] | pData[32] << 8);
-                mcu1Info.wilressConnected = false;
+                mcu1Info.wirelessConnected = false;
                 Array.Copy(pData, 6, source, 0, source.Length);
                 mcu1Info.mac = wanisharetoall.ToHexString(source);
                 // A nonzero byte 11 puts chip 1 in update mode. Bytes 4-5 then hold the bootloader
@@ -311,7 +311,7 @@ namespace FirmwareUpdateApp
                     Array.Copy(pData, info_index + 6, source, 0, source.Length);
                     mcu2Info.mac = wanisharetoall.ToHexString(source);
                     // The chip-2 record's wireless flag is written to mcu1Info.
-                    mcu1Info.wilressConnected = pData[info_index + 12] > 0x00 ? true : false;
+                    mcu1Info.wirelessConnected = pData[info_index + 12] > 0x00 ? true : false;
                 }
 
                 // Event code 3 marks a dongle reply, where the device class uses 2. There is no
@@ -381,7 +381,7 @@ namespace FirmwareUpdateApp
             }
         }
 
-        private void onEvnetCallback(int code, int type, String objString)
+        private void onEventCallback(int code, int type, String objString)
         {
             if (eventsCallBack != null)
             {

@@ -25,7 +25,7 @@ namespace FirmwareUpdateApp
 
         private nRFReadyDongle usbLib;
 
-        private byte[] usbDataRevceiveBuffer = new byte[64];
+        private byte[] usbDataReceiveBuffer = new byte[64];
 
         private int usbDeviceAppConnectedState;
 
@@ -45,13 +45,13 @@ namespace FirmwareUpdateApp
 
             mcu1Dfu = new cyvoVik.wDFU();
             mcu1Dfu.usbTxDataCallback += new cyvoVik.wDFU.usbTxDataCallback_T(onMcu1DfuTxDataCallback);
-            mcu1Dfu.onEventsCallBack += new cyvoVik.wDFU.onEventsCallBack_T(onEvnetCallback);
+            mcu1Dfu.onEventsCallBack += new cyvoVik.wDFU.onEventsCallBack_T(onEventCallback);
 
             readInfoFlag = false;
             readInfoTimer_Enable = false;
 
             Array.Clear(ag_usb_rng, 0, ag_usb_rng.Length);
-            Array.Clear(usbDataRevceiveBuffer, 0, usbDataRevceiveBuffer.Length);
+            Array.Clear(usbDataReceiveBuffer, 0, usbDataReceiveBuffer.Length);
 
             usbPort.VendorId = usbVID;
             usbPort.ProductId = usbPID;
@@ -68,7 +68,7 @@ namespace FirmwareUpdateApp
             usbDfuTxDataCallback += new usbTxDataCallback_T(this.OnUsbTxDataCallback);
         }
 
-        public void onTimerEvnet()
+        public void onTimerEvent()
         {
             if(this.readInfoTimer_Enable)
             {
@@ -81,31 +81,31 @@ namespace FirmwareUpdateApp
             {
                 if (mcu1Dfu != null)
                 {
-                    mcu1Dfu.onTimerEvnet();
+                    mcu1Dfu.onTimerEvent();
                 }
             }
         }
 
         public void on_rxProcess(byte[] usbData, int size,bool fromDfu)
         {
-            Array.Copy(usbData, 0, usbDataRevceiveBuffer, 0, size);
+            Array.Copy(usbData, 0, usbDataReceiveBuffer, 0, size);
             byte[] pData = new byte[jalroRio.wanidef.USBDEVICEPACKKET_MAXSIZE];
 
-            if(!jalroRio.wanisharetoall.isPacketRight(ref usbDataRevceiveBuffer,size))
+            if(!jalroRio.wanisharetoall.isPacketRight(ref usbDataReceiveBuffer,size))
             {
                 return;
             }
 
-            byte logDevice = (byte)((usbDataRevceiveBuffer[0] >> 5) & 0x03);
-            byte commandID = (byte)(usbDataRevceiveBuffer[0] & 0x1f);
+            byte logDevice = (byte)((usbDataReceiveBuffer[0] >> 5) & 0x03);
+            byte commandID = (byte)(usbDataReceiveBuffer[0] & 0x1f);
             if (logDevice == (byte)jalroRio.wanidef.LOG_DEVICE_t.USB_SELF_DEVICE)
             {
                 if (commandID == ((byte)jalroRio.wanidef.DRIVER_CMD_T.DRIVER_SYSTEM_CMD))
                 {
                     {
-                        if (usbDataRevceiveBuffer[3] == 0)
+                        if (usbDataReceiveBuffer[3] == 0)
                         {
-                            Array.Copy(usbDataRevceiveBuffer, 4, pData, 0, (pData.Length));
+                            Array.Copy(usbDataReceiveBuffer, 4, pData, 0, (pData.Length));
                             getsystemInfo(ref pData, logDevice);
                         }
                     }
@@ -114,7 +114,7 @@ namespace FirmwareUpdateApp
                 {
                     if ((mcu1Info.dfumode&&fromDfu) || !fromDfu)
                     {
-                        mcu1Dfu.rx_Process(usbDataRevceiveBuffer, size);
+                        mcu1Dfu.rx_Process(usbDataReceiveBuffer, size);
                         return;
                     }
                 }
@@ -207,7 +207,7 @@ namespace FirmwareUpdateApp
                 mcu1Info.pid = pid;
                 mcu1Info.usbVID = (ushort)(pData[29] | pData[30] << 8);
                 mcu1Info.usbPID = (ushort)(pData[31] | pData[32] << 8);
-                mcu1Info.wilressConnected = false;
+                mcu1Info.wirelessConnected = false;
 
                 Array.Copy(pData, 6, systenInfo, 0, systenInfo.Length);
                 mcu1Info.mac = jalroRio.wanisharetoall.ToHexString(systenInfo);
@@ -267,7 +267,7 @@ namespace FirmwareUpdateApp
             }
         }
 
-        private void onEvnetCallback(int code, int type, string objString)
+        private void onEventCallback(int code, int type, string objString)
         {
             if (eventsCallBack != null)
             {

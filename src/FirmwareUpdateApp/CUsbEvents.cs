@@ -561,34 +561,33 @@ namespace FirmwareUpdateApp
 		}
 
 		/// <summary>
-		/// Forwards the timer tick to every constructed unit. The method name onTimerEvnet is used
-		/// as it stands.
+		/// Forwards the timer tick to every constructed unit.
 		/// </summary>
 		public void OnTimerEvent()
 		{
 			if (norsarioDevice != null)
-				norsarioDevice.onTimerEvnet();
+				norsarioDevice.onTimerEvent();
 
 			if (norsarioDongle1 != null)
-				norsarioDongle1.onTimerEvnet();
+				norsarioDongle1.onTimerEvent();
 
 			if (norsarioDongle2 != null)
-				norsarioDongle2.onTimerEvnet();
+				norsarioDongle2.onTimerEvent();
 
 			if (norsarioNorDongle != null)
-				norsarioNorDongle.onTimerEvnet();
+				norsarioNorDongle.onTimerEvent();
 
 			if (norDongleDFU != null)
-				norDongleDFU.onTimerEvnet();
+				norDongleDFU.onTimerEvent();
 
 			if (dongle1DFU != null)
-				dongle1DFU.onTimerEvnet();
+				dongle1DFU.onTimerEvent();
 
 			if (dongle2DFU != null)
-				dongle2DFU.onTimerEvnet();
+				dongle2DFU.onTimerEvent();
 
 			if (deviceDFU != null)
-				deviceDFU.onTimerEvnet();
+				deviceDFU.onTimerEvent();
 		}
 
 		/// <summary>

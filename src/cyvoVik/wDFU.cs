@@ -112,8 +112,8 @@ namespace cyvoVik
         bool flash_update_headFlag = false;
         uint flash_update_pageStart;
         byte flash_update_bagsize;
-        uint flash_softDeviceVertion;
-        uint flash_bootloaderVertion;
+        uint flash_softDeviceVersion;
+        uint flash_bootloaderVersion;
         /// <summary>
         /// Set after the bootloader finishes so that the second pass through DFU_START and
         /// DFU_HEX_INFO keeps the progress bar that was already set up.
@@ -159,7 +159,7 @@ namespace cyvoVik
         }
         //=========================================================================
 
-        public void onTimerEvnet()
+        public void onTimerEvent()
         {
             if (timer_enable == false)
             {
@@ -232,9 +232,9 @@ namespace cyvoVik
                                 // The soft-device version is a little-endian value from payload
                                 // bytes 7 to 10, and the bootloader version is 16 bits from bytes
                                 // 11 and 12.
-                                flash_softDeviceVertion = (uint)(payLoads[7] | payLoads[8] << 8 |
+                                flash_softDeviceVersion = (uint)(payLoads[7] | payLoads[8] << 8 |
                                                                  payLoads[9] << 16 | payLoads[10] << 24);
-                                flash_bootloaderVertion = (uint)(payLoads[11] | payLoads[12] << 8);
+                                flash_bootloaderVersion = (uint)(payLoads[11] | payLoads[12] << 8);
 
                                 dfu_step = dfu_step_t.DFU_HEX_INFO;
                             }
@@ -250,13 +250,13 @@ namespace cyvoVik
                             // is never chosen.
                             uint hexfileTotalcount = 0;
                             hexfileType = 0;
-                            if (flash_softDeviceVertion != hexFileHeadInfo.sd_version && hexFileHeadInfo.sd_size > 0)
+                            if (flash_softDeviceVersion != hexFileHeadInfo.sd_version && hexFileHeadInfo.sd_size > 0)
                             {
                                 dfu_step = dfu_step_t.DFU_SOFTDEVICE_START;
                                 hexfileTotalcount = hexFileHeadInfo.sd_size + hexFileHeadInfo.bl_size + hexFileHeadInfo.app_size + hexFileHeadInfo.table_size;
                                 hexfileType = 7; //sd_bl_app
                             }
-                            else if (flash_bootloaderVertion != hexFileHeadInfo.bl_version && hexFileHeadInfo.bl_size > 0)
+                            else if (flash_bootloaderVersion != hexFileHeadInfo.bl_version && hexFileHeadInfo.bl_size > 0)
                             {
                                 dfu_step = dfu_step_t.DFU_BOOTLOADER_START;
                                 hexfileTotalcount = hexFileHeadInfo.bl_size + hexFileHeadInfo.app_size + hexFileHeadInfo.table_size;

@@ -253,7 +253,7 @@ namespace jalroRio
             public byte batteryState;
             public byte batteryLevel;
             public bool dfumode;
-            public bool wilressConnected;
+            public bool wirelessConnected;
         }
 
         public enum update_device_t
