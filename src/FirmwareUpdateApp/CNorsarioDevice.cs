@@ -326,12 +326,12 @@ namespace FirmwareUpdateApp
         /// Builds a 64-byte frame. Byte 2 is 0x80 | length, so the length must stay below 128 and
         /// the payload below 60 bytes to fit ahead of the check byte at 63.
         /// </summary>
-        public void usbTxData(byte logDevice, byte cmdID, ushort bagIndex, byte[] pData, int length)
+        public void usbTxData(byte logDevice, byte cmdID, ushort packetIndex, byte[] pData, int length)
         {
             byte[] wData = new byte[64];
 
             wData[0] = (byte)(cmdID | (logDevice << 5));
-            wData[1] = (byte)(bagIndex & 0xFF);
+            wData[1] = (byte)(packetIndex & 0xFF);
             wData[2] = (byte)(0x80 | length);
             Array.Copy(pData, 0, wData, 3, length);
             wData[0] |= (0x00 << 5);

@@ -345,12 +345,12 @@ namespace FirmwareUpdateApp
         /// Length is OR-ed with 0x80 into byte 2, and byte 63 is reserved for the check byte, so
         /// payloads must stay under 60 bytes.
         /// </summary>
-        public void usbTxData(byte logDevice, byte cmdID, ushort bagIndex, byte[] pData, int length)
+        public void usbTxData(byte logDevice, byte cmdID, ushort packetIndex, byte[] pData, int length)
         {
             byte[] wData = new byte[64];
 
             wData[0] = (byte)(cmdID | (logDevice << 5));
-            wData[1] = (byte)(bagIndex & 0xFF);
+            wData[1] = (byte)(packetIndex & 0xFF);
             wData[2] = (byte)(0x80 | length);
             Array.Copy(pData, 0, wData, 3, length);
             wData[0] |= (0x00 << 5);

@@ -231,11 +231,11 @@ namespace FirmwareUpdateApp
             }
         }
 
-        public void usbTxData(byte logDevice,byte cmdID,UInt16 bagIndex,byte[] pData,int length)
+        public void usbTxData(byte logDevice,byte cmdID,UInt16 packetIndex,byte[] pData,int length)
         {
             byte[] usbTxData = new byte[64];
             usbTxData[0] = (byte)(cmdID | (logDevice << 5));
-            usbTxData[1] = (byte)(bagIndex & 0xff);
+            usbTxData[1] = (byte)(packetIndex & 0xff);
             usbTxData[2] = (byte)(0x80 | length);
             Array.Copy(pData, 0, usbTxData, 3, length);
             usbTxData[0] |= 0x00;

@@ -102,16 +102,16 @@ namespace cyvoVik
         /// must fit in the 7-bit length field and in the 60 bytes after the 4-byte header of a
         /// 64-byte report.
         /// </summary>
-        uint flash_update_bagMaxSize = 28;
-        uint flash_update_bagTotal;
+        uint flash_update_packetMaxSize = 28;
+        uint flash_update_packetTotal;
         /// <summary>
         /// Index of the packet waiting for acknowledgement; it is sent as SerialL/SerialH and
         /// compared with the serial in the ack.
         /// </summary>
-        ushort flash_update_bagIndex;
+        ushort flash_update_packetIndex;
         bool flash_update_headFlag = false;
         uint flash_update_pageStart;
-        byte flash_update_bagsize;
+        byte flash_update_packetsize;
         uint flash_softDeviceVersion;
         uint flash_bootloaderVersion;
         /// <summary>
@@ -149,7 +149,7 @@ namespace cyvoVik
         public wDFU()
         {
             timer_enable = false;
-            flash_update_bagMaxSize = 28;
+            flash_update_packetMaxSize = 28;
             dfu_startflag = dfu_doneflag = false;
 
             tx_Process_flag = false;
@@ -274,7 +274,7 @@ namespace cyvoVik
                                 // packet gives 357 steps. The division truncates, so a total
                                 // smaller than one packet gives 0, and loadingBar_Step would then
                                 // divide by zero.
-                                loadingBar_init((int)(hexfileTotalcount / flash_update_bagMaxSize));
+                                loadingBar_init((int)(hexfileTotalcount / flash_update_packetMaxSize));
                             }
                             this.onEventsCallBack((int)EVENTCODE.DFU_START_EVENT, (int)dfu_type, hexfileType.ToString());
                         }
@@ -367,24 +367,24 @@ namespace cyvoVik
                     // changes the step instead of increasing the index.
                     if (dfu_step == dfu_step_t.DFU_APP_UPDATING)
                     {
-                        if (flash_update_bagIndex == serial)
+                        if (flash_update_packetIndex == serial)
                         {
-                            if (flash_update_bagIndex + 1 == flash_update_bagTotal)
+                            if (flash_update_packetIndex + 1 == flash_update_packetTotal)
                             {
                                 dfu_step = dfu_step_t.DFU_APP_FINISH;
                             }
                             else
                             {
-                                flash_update_bagIndex++;
+                                flash_update_packetIndex++;
                                 loadingBar_Step();
                             }
                         }
                     }
                     else if (dfu_step == dfu_step_t.DFU_SOFTDEVICE_UPDATING)
                     {
-                        if (flash_update_bagIndex == serial)
+                        if (flash_update_packetIndex == serial)
                         {
-                            if (flash_update_bagIndex + 1 == flash_update_bagTotal)
+                            if (flash_update_packetIndex + 1 == flash_update_packetTotal)
                             {
                                 // The soft device and bootloader are sent back to back from
                                 // boothexData, so the end of the soft device starts the bootloader
@@ -393,22 +393,22 @@ namespace cyvoVik
                             }
                             else
                             {
-                                flash_update_bagIndex++;
+                                flash_update_packetIndex++;
                                 loadingBar_Step();
                             }
                         }
                     }
                     else if (dfu_step == dfu_step_t.DFU_BOOTLOADER_UPDATING)
                     {
-                        if (flash_update_bagIndex == serial)
+                        if (flash_update_packetIndex == serial)
                         {
-                            if (flash_update_bagIndex + 1 == flash_update_bagTotal)
+                            if (flash_update_packetIndex + 1 == flash_update_packetTotal)
                             {
                                 dfu_step = dfu_step_t.DFU_BOOTLOADER_FINISH;
                             }
                             else
                             {
-                                flash_update_bagIndex++;
+                                flash_update_packetIndex++;
                                 loadingBar_Step();
                             }
                         }
@@ -495,7 +495,7 @@ namespace cyvoVik
                     // Five new random bytes are generated for each update.
                     dfu_rng = wanisharetoall.getRNG(5);
                     dfu_type = (target_type_t)dfuType;
-                    flash_update_bagMaxSize = packet_size;
+                    flash_update_packetMaxSize = packet_size;
                     dfuStart();
                     return true;
                 }
@@ -522,7 +522,7 @@ namespace cyvoVik
                 {
                     this.dfu_rng = wanisharetoall.getRNG(5);
                     this.dfu_type = dfuType;
-                    this.flash_update_bagMaxSize = packet_size;
+                    this.flash_update_packetMaxSize = packet_size;
                     dfuStart();
                     return true;
                 }
@@ -696,7 +696,7 @@ namespace cyvoVik
             // image header.
             byte[] txdata = {
                 0x1D,                           //report_id
-                0x00,                           //bagIndex
+                0x00,                           //packetIndex
                 0x8D,                           //cmd
                 (byte)dfuCmdType_t.CMD_DFU_HEX_INFO, //dfu hexInfo
                            flash_dfu_mac[0],
@@ -718,18 +718,18 @@ namespace cyvoVik
         {
             // Rounds up, for example 100 bytes at 28 per packet gives 4 packets. table_size is
             // part of apphexData but is not counted here, so it is never sent.
-            flash_update_bagTotal = (this.hexFileHeadInfo.app_size + this.flash_update_bagMaxSize - 1) / this.flash_update_bagMaxSize;
-            flash_update_bagIndex = 0;
+            flash_update_packetTotal = (this.hexFileHeadInfo.app_size + this.flash_update_packetMaxSize - 1) / this.flash_update_packetMaxSize;
+            flash_update_packetIndex = 0;
             byte[] txdata = {
                 0x1D,                           //report_id
-                0x00,                           //bagIndex
+                0x00,                           //packetIndex
                 0x8D,                           //cmd
                 (byte)dfuCmdType_t.CMD_DFU_APP_START,   //dfu downstart
                 (byte)((this.hexFileHeadInfo.app_start>>0)&0xff),  //dfu start flash address fireware store in flash
                 (byte)((this.hexFileHeadInfo.app_start>>8)&0xff),  //
                 (byte)((this.hexFileHeadInfo.app_start>>16)&0xff),  //
                 (byte)((this.hexFileHeadInfo.app_start>>24)&0xff),  // the 4 bytes flashaddress  fireware store in flash
-                (byte)((this.hexFileHeadInfo.app_size>>0)&0xff),   //dfu bag size
+                (byte)((this.hexFileHeadInfo.app_size>>0)&0xff),   //dfu firmware size
                 (byte)((this.hexFileHeadInfo.app_size>>8)&0xff),   //
                 (byte)((this.hexFileHeadInfo.app_size>>16)&0xff),   //
                 (byte)((this.hexFileHeadInfo.app_size>>24)&0xff),   // the 4 bytes fireware size
@@ -743,18 +743,18 @@ namespace cyvoVik
         }
         public void waniusb_senddfu_softdeviceinfo()
         {
-            flash_update_bagTotal = (this.hexFileHeadInfo.sd_size + this.flash_update_bagMaxSize - 1) / this.flash_update_bagMaxSize;
-            flash_update_bagIndex = 0;
+            flash_update_packetTotal = (this.hexFileHeadInfo.sd_size + this.flash_update_packetMaxSize - 1) / this.flash_update_packetMaxSize;
+            flash_update_packetIndex = 0;
             byte[] txdata = {
                 0x1D,                           //report_id
-                0x00,                           //bagIndex
+                0x00,                           //packetIndex
                 0x8D,                           //cmd
                 (byte)dfuCmdType_t.CMD_DFU_SOFTDEVICE_START,   //dfu softdevice
                 (byte)((this.hexFileHeadInfo.sd_start>>0)&0xff),  //dfu start flash address fireware store in flash
                 (byte)((this.hexFileHeadInfo.sd_start>>8)&0xff),  //
                 (byte)((this.hexFileHeadInfo.sd_start>>16)&0xff),  //
                 (byte)((this.hexFileHeadInfo.sd_start>>24)&0xff),  // the 4 bytes flashaddress  fireware store in flash
-                (byte)((this.hexFileHeadInfo.sd_size>>0)&0xff),   //dfu bag size
+                (byte)((this.hexFileHeadInfo.sd_size>>0)&0xff),   //dfu firmware size
                 (byte)((this.hexFileHeadInfo.sd_size>>8)&0xff),   //
                 (byte)((this.hexFileHeadInfo.sd_size>>16)&0xff),   //
                 (byte)((this.hexFileHeadInfo.sd_size>>24)&0xff),   // the 4 bytes fireware size
@@ -767,18 +767,18 @@ namespace cyvoVik
         }
         public void waniusb_senddfu_bootloaderinfo()
         {
-            flash_update_bagTotal = (this.hexFileHeadInfo.bl_size + this.flash_update_bagMaxSize - 1) / this.flash_update_bagMaxSize;
-            flash_update_bagIndex = 0;
+            flash_update_packetTotal = (this.hexFileHeadInfo.bl_size + this.flash_update_packetMaxSize - 1) / this.flash_update_packetMaxSize;
+            flash_update_packetIndex = 0;
             byte[] txdata = {
                 0x1D,                           //report_id
-                0x00,                           //bagIndex
+                0x00,                           //packetIndex
                 0x8D,                           //cmd
                 (byte)dfuCmdType_t.CMD_DFU_BOOTLOADER_START,   //dfu bootloader
                 (byte)((this.hexFileHeadInfo.bl_start>>0)&0xff),  //dfu start flash address fireware store in flash
                 (byte)((this.hexFileHeadInfo.bl_start>>8)&0xff),  //
                 (byte)((this.hexFileHeadInfo.bl_start>>16)&0xff),  //
                 (byte)((this.hexFileHeadInfo.bl_start>>24)&0xff),  // the 4 bytes flashaddress  fireware store in flash
-                (byte)((this.hexFileHeadInfo.bl_size>>0)&0xff),   //dfu bag size
+                (byte)((this.hexFileHeadInfo.bl_size>>0)&0xff),   //dfu firmware size
                 (byte)((this.hexFileHeadInfo.bl_size>>8)&0xff),   //
                 (byte)((this.hexFileHeadInfo.bl_size>>16)&0xff),   //
                 (byte)((this.hexFileHeadInfo.bl_size>>24)&0xff),   // the 4 bytes fireware size
@@ -793,7 +793,7 @@ namespace cyvoVik
 
         /// <summary>
         /// Data reports use id 0x9E, a 16-bit index, and a length byte followed by up to
-        /// flash_update_bagMaxSize bytes. Bit 7 of the length byte marks the last packet; for
+        /// flash_update_packetMaxSize bytes. Bit 7 of the length byte marks the last packet; for
         /// example 100 bytes at 28 per packet ends with index 3 and length 0x80 | 16.
         /// </summary>
         public void waniusb_senddfu_AppUpdate()
@@ -801,66 +801,66 @@ namespace cyvoVik
             byte[] txdata = new byte[64];
 
             txdata[0] = 0x9E;           //report_id
-            txdata[1] = (byte)((this.flash_update_bagIndex >> 0) & 0xff);  //SerialL
-            txdata[2] = (byte)((this.flash_update_bagIndex >> 8) & 0xff);  //serialH
+            txdata[1] = (byte)((this.flash_update_packetIndex >> 0) & 0xff);  //SerialL
+            txdata[2] = (byte)((this.flash_update_packetIndex >> 8) & 0xff);  //serialH
             // This stays positive because the index stays below the packet total.
-            uint remainSize = (this.hexFileHeadInfo.app_size - (this.flash_update_bagIndex * this.flash_update_bagMaxSize));
-            byte dfu_bagsize = (byte)this.flash_update_bagMaxSize;
-            if (remainSize <= this.flash_update_bagMaxSize)
+            uint remainSize = (this.hexFileHeadInfo.app_size - (this.flash_update_packetIndex * this.flash_update_packetMaxSize));
+            byte dfu_packetsize = (byte)this.flash_update_packetMaxSize;
+            if (remainSize <= this.flash_update_packetMaxSize)
             {
-                dfu_bagsize = (byte)remainSize;
-                txdata[3] = (byte)(0x80 | dfu_bagsize);
+                dfu_packetsize = (byte)remainSize;
+                txdata[3] = (byte)(0x80 | dfu_packetsize);
             }
             else
             {
-                txdata[3] = dfu_bagsize;
+                txdata[3] = dfu_packetsize;
             }
-            Array.Copy(apphexData, flash_update_bagIndex * flash_update_bagMaxSize, txdata, 4, dfu_bagsize);
+            Array.Copy(apphexData, flash_update_packetIndex * flash_update_packetMaxSize, txdata, 4, dfu_packetsize);
             // Only the header and the used payload are passed on; the rest of the 64-byte buffer
             // is not sent.
-            norsarioDfu_Send(txdata, dfu_bagsize + 4);
+            norsarioDfu_Send(txdata, dfu_packetsize + 4);
         }
         public void waniusb_senddfu_softDeviceUpdate()
         {
             byte[] txdata = new byte[64];
 
             txdata[0] = 0x9E;           //report_id
-            txdata[1] = (byte)((this.flash_update_bagIndex >> 0) & 0xff);  //SerialL
-            txdata[2] = (byte)((this.flash_update_bagIndex >> 8) & 0xff);  //serialH
-            uint remainSize = (this.hexFileHeadInfo.sd_size - (this.flash_update_bagIndex * this.flash_update_bagMaxSize));
-            byte dfu_bagsize = (byte)this.flash_update_bagMaxSize;
-            if (remainSize <= this.flash_update_bagMaxSize)
+            txdata[1] = (byte)((this.flash_update_packetIndex >> 0) & 0xff);  //SerialL
+            txdata[2] = (byte)((this.flash_update_packetIndex >> 8) & 0xff);  //serialH
+            uint remainSize = (this.hexFileHeadInfo.sd_size - (this.flash_update_packetIndex * this.flash_update_packetMaxSize));
+            byte dfu_packetsize = (byte)this.flash_update_packetMaxSize;
+            if (remainSize <= this.flash_update_packetMaxSize)
             {
-                dfu_bagsize = (byte)remainSize;
-                txdata[3] = (byte)(0x80 | dfu_bagsize);
+                dfu_packetsize = (byte)remainSize;
+                txdata[3] = (byte)(0x80 | dfu_packetsize);
             }
             else
             {
-                txdata[3] = dfu_bagsize;
+                txdata[3] = dfu_packetsize;
             }
-            Array.Copy(boothexData, this.flash_update_bagIndex * this.flash_update_bagMaxSize, txdata, 4, dfu_bagsize);
-            norsarioDfu_Send(txdata, dfu_bagsize + 4);
+            Array.Copy(boothexData, this.flash_update_packetIndex * this.flash_update_packetMaxSize, txdata, 4, dfu_packetsize);
+            norsarioDfu_Send(txdata, dfu_packetsize + 4);
         }
         public void waniusb_senddfu_bootloaderUpdate()
         {
             byte[] txdata = new byte[64];
             Array.Clear(txdata, 0, txdata.Length);
             txdata[0] = 0x9E;           //report_id
-            txdata[1] = (byte)((this.flash_update_bagIndex >> 0) & 0xff);  //SerialL
-            txdata[2] = (byte)((this.flash_update_bagIndex >> 8) & 0xff);  //serialH
-            uint remainSize = (this.hexFileHeadInfo.bl_size - (this.flash_update_bagIndex * this.flash_update_bagMaxSize));
-            byte dfu_bagsize = (byte)this.flash_update_bagMaxSize;
-            if (remainSize <= this.flash_update_bagMaxSize)
+            txdata[1] = (byte)((this.flash_update_packetIndex >> 0) & 0xff);  //SerialL
+            txdata[2] = (byte)((this.flash_update_packetIndex >> 8) & 0xff);  //serialH
+            uint remainSize = (this.hexFileHeadInfo.bl_size - (this.flash_update_packetIndex * this.flash_update_packetMaxSize));
+            byte dfu_packetsize = (byte)this.flash_update_packetMaxSize;
+            if (remainSize <= this.flash_update_packetMaxSize)
             {
-                dfu_bagsize = (byte)remainSize;
-                txdata[3] = (byte)(0x80 | dfu_bagsize);
+                dfu_packetsize = (byte)remainSize;
+                txdata[3] = (byte)(0x80 | dfu_packetsize);
             }
             else
             {
-                txdata[3] = dfu_bagsize;
+                txdata[3] = dfu_packetsize;
             }
-            Array.Copy(boothexData, this.flash_update_bagIndex * this.flash_update_bagMaxSize + hexFileHeadInfo.sd_size, txdata, 4, dfu_bagsize);
-            norsarioDfu_Send(txdata, dfu_bagsize + 4);
+            Array.Copy(boothexData, this.flash_update_packetIndex * this.flash_update_packetMaxSize + hexFileHeadInfo.sd_size, txdata, 4, dfu_packetsize);
+            norsarioDfu_Send(txdata, dfu_packetsize + 4);
         }
         public void waniusb_senddfu_appFinish()
         {
