@@ -278,7 +278,7 @@ namespace FirmwareUpdateApp
                 // A nonzero byte 11 means chip 1 is in update mode. Bytes 4-5 are then stored as
                 // the bootloader version rather than the app version, and outgoing traffic
                 // switches to the update callback.
-                mcu1Info.dfumode = pData[11] > 0x00 ? true : false;
+                mcu1Info.dfumode = pData[11] > 0x00;
                 if (mcu1Info.dfumode)
                 {
                     mcu1Info.dfuVersion = (UInt16)(pData[4] | (pData[5] << 8));
@@ -301,10 +301,10 @@ namespace FirmwareUpdateApp
                 }
                 else
                 {
-                    mcu2Info.pid = (UInt32)(pData[info_index + 0] | (pData[info_index + 1] << 8) | (pData[info_index + 2] << 16) | (pData[info_index + 3] << 24));
+                    mcu2Info.pid = tmpPID2;
                     mcu2Info.usbVID = (UInt16)(pData[25] | pData[26] << 8);
                     mcu2Info.usbPID = (UInt16)(pData[27] | pData[28] << 8);
-                    mcu2Info.dfumode = pData[info_index + 11] > 0x00 ? true : false;
+                    mcu2Info.dfumode = pData[info_index + 11] > 0x00;
                     if (mcu2Info.dfumode == false)
                     {
                         mcu2Info.version = (UInt16)(pData[info_index + 4] | (pData[info_index + 5] << 8));
@@ -313,7 +313,7 @@ namespace FirmwareUpdateApp
                     mcu2Info.mac = wanisharetoall.ToHexString(source);
                     // The wireless-link flag is read from the chip-2 record but stored on
                     // mcu1Info.
-                    mcu1Info.wirelessConnected = pData[info_index + 12] > 0x00 ? true : false;
+                    mcu1Info.wirelessConnected = pData[info_index + 12] > 0x00;
                 }
 
                 // Raised without a null check, so eventsCallBack has to be assigned before any

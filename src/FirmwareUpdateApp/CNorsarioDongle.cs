@@ -278,7 +278,7 @@ namespace FirmwareUpdateApp
                 mcu1Info.mac = wanisharetoall.ToHexString(source);
                 // A nonzero byte 11 puts chip 1 in update mode. Bytes 4-5 then hold the bootloader
                 // version and usbIsDfuModeNow is set.
-                mcu1Info.dfumode = pData[11] > 0x00 ? true : false;
+                mcu1Info.dfumode = pData[11] > 0x00;
                 if (mcu1Info.dfumode)
                 {
                     mcu1Info.dfuVersion = (UInt16)(pData[4] | (pData[5] << 8));
@@ -300,10 +300,10 @@ namespace FirmwareUpdateApp
                 }
                 else
                 {
-                    mcu2Info.pid = (UInt32)(pData[info_index + 0] | (pData[info_index + 1] << 8) | (pData[info_index + 2] << 16) | (pData[info_index + 3] << 24));
+                    mcu2Info.pid = tmpPID2;
                     mcu2Info.usbVID = (UInt16)(pData[25] | pData[26] << 8);
                     mcu2Info.usbPID = (UInt16)(pData[27] | pData[28] << 8);
-                    mcu2Info.dfumode = pData[info_index + 11] > 0x00 ? true : false;
+                    mcu2Info.dfumode = pData[info_index + 11] > 0x00;
                     if (mcu2Info.dfumode == false)
                     {
                         mcu2Info.version = (UInt16)(pData[info_index + 4] | (pData[info_index + 5] << 8));
@@ -311,7 +311,7 @@ namespace FirmwareUpdateApp
                     Array.Copy(pData, info_index + 6, source, 0, source.Length);
                     mcu2Info.mac = wanisharetoall.ToHexString(source);
                     // The chip-2 record's wireless flag is written to mcu1Info.
-                    mcu1Info.wirelessConnected = pData[info_index + 12] > 0x00 ? true : false;
+                    mcu1Info.wirelessConnected = pData[info_index + 12] > 0x00;
                 }
 
                 // Event code 3 marks a dongle reply, where the device class uses 2. There is no

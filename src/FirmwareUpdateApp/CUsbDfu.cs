@@ -102,12 +102,10 @@ namespace FirmwareUpdateApp
             {
                 if (commandID == ((byte)jalroRio.wanidef.DRIVER_CMD_T.DRIVER_SYSTEM_CMD))
                 {
+                    if (usbDataReceiveBuffer[3] == 0)
                     {
-                        if (usbDataReceiveBuffer[3] == 0)
-                        {
-                            Array.Copy(usbDataReceiveBuffer, 4, pData, 0, (pData.Length));
-                            getsystemInfo(ref pData, logDevice);
-                        }
+                        Array.Copy(usbDataReceiveBuffer, 4, pData, 0, pData.Length);
+                        getsystemInfo(ref pData, logDevice);
                     }
                 }
                 else
@@ -115,11 +113,9 @@ namespace FirmwareUpdateApp
                     if ((mcu1Info.dfumode&&fromDfu) || !fromDfu)
                     {
                         mcu1Dfu.rx_Process(usbDataReceiveBuffer, size);
-                        return;
                     }
                 }
             }
-            return;
         }
 
         public bool clearAllRequest()
@@ -149,9 +145,7 @@ namespace FirmwareUpdateApp
         public bool start_mcu1DFU(ref CNorsarioHex norsarioHex)
         {
             this.stop_ReadInfo();
-            bool stateflag = mcu1Dfu.dfu_Start(this.mcu1Info.pid, norsarioHex, (uint)(jalroRio.wanidef.USBDEVICEPACKKET_MAXSIZE), 1);
-
-            return stateflag;
+            return mcu1Dfu.dfu_Start(this.mcu1Info.pid, norsarioHex, jalroRio.wanidef.USBDEVICEPACKKET_MAXSIZE, 1);
         }
 
         public void stop_mcu1Dfu()
@@ -239,7 +233,7 @@ namespace FirmwareUpdateApp
             usbTxData[2] = (byte)(0x80 | length);
             Array.Copy(pData, 0, usbTxData, 3, length);
             usbTxData[0] |= 0x00;
-            usbTxData[63] = jalroRio.wanisharetoall.getPacketCrc(usbTxData, (64));
+            usbTxData[63] = jalroRio.wanisharetoall.getPacketCrc(usbTxData, 64);
             if (this.usbIsDfuModeNow)
             {
                 usbDfuTxDataCallback(usbTxData, usbTxData.Length);
@@ -256,7 +250,7 @@ namespace FirmwareUpdateApp
 
             Array.Copy(data, 0, usbTxData, 0, size);
             usbTxData[0] |= 0x00;
-            usbTxData[63] = jalroRio.wanisharetoall.getPacketCrc(usbTxData, (64));
+            usbTxData[63] = jalroRio.wanisharetoall.getPacketCrc(usbTxData, 64);
             if (this.usbIsDfuModeNow)
             {
                 usbDfuTxDataCallback(usbTxData, usbTxData.Length);
@@ -281,7 +275,7 @@ namespace FirmwareUpdateApp
 
             Array.Copy(data, 0, usbTxData, 0, size);
             usbTxData[0] |= 0x20;
-            usbTxData[63] = jalroRio.wanisharetoall.getPacketCrc(usbTxData, (64));
+            usbTxData[63] = jalroRio.wanisharetoall.getPacketCrc(usbTxData, 64);
             usbAppTxDataCallback(usbTxData, usbTxData.Length);
         }
 

@@ -1,7 +1,5 @@
 using System;
 using System.Windows.Forms;
-using System.Timers;
-using System.Resources;
 
 using jalroRio;
 
@@ -265,7 +263,7 @@ namespace FirmwareUpdateApp
 				str = str + wanisharetoall.get_bcmVersionString((UInt16)(norsarioDongle2.mcu2Info.version)) + ",";
 				str = str + "The latest version: " + wanisharetoall.get_bcmVersionString((UInt16)(dongleMcu2HexInfo.app_version)) + "\n\r";
 				if (norsarioDongle2.mcu2Info.version != dongleMcu2HexInfo.app_version)
-				finishFlag = false;
+					finishFlag = false;
 			}
 			if(norsarioNorDongle.mcu1Info.pid != 0)
 			{
@@ -598,7 +596,6 @@ namespace FirmwareUpdateApp
 		/// </summary>
 		void FirmwareUpdateProcess()
 		{
-			string str = "";
 			updateDeviceType = wanidef.update_device_t.UPDATE_DEVICE_IS_NONE;
 			bootloaderUpdateFinishFlag = false;
 
@@ -674,8 +671,8 @@ namespace FirmwareUpdateApp
 				{
 					if ((norsarioDongle1.mcu1Info.version != dongleMcu1HexInfo.app_version) && (updateDeviceType == wanidef.update_device_t.UPDATE_DEVICE_IS_NONE) && (!norsarioDongle1.dfuInAnotherUSBFlag))
 					{
-                        updateDeviceType = wanidef.update_device_t.UPDATE_DEVICE_IS_DONGLE_MCU1;
-                        currentDfuPID = norsarioDongle1.mcu1Info.pid;
+						updateDeviceType = wanidef.update_device_t.UPDATE_DEVICE_IS_DONGLE_MCU1;
+						currentDfuPID = norsarioDongle1.mcu1Info.pid;
 						norsarioMcu1Hex.readHexFromRc(norsarioDongle1.mcu1Info.pid);
 						norsarioDongle1.start_mcu1DFU(ref norsarioMcu1Hex);
 					}
@@ -761,7 +758,7 @@ namespace FirmwareUpdateApp
 				if (updateDeviceType != wanidef.update_device_t.UPDATE_DEVICE_IS_NONE)
 				{
 					dfuStartFlag = true;
-					print_log(str);
+					print_log("");
 				}
 				else
 				{
