@@ -202,10 +202,6 @@ namespace cyvoVik
             // The payload is zero-padded to 64 bytes, so later reads of payLoads[n] past a short
             // reply see 0 instead of throwing.
             byte[] payLoads = new byte[64];
-            for (int i = 0; i < payLoads.Length; i++)
-            {
-                payLoads[i] = 0;
-            }
             if (payloadsize > 0)
             {
                 Array.Copy(pData, (flag > 0) ? 4 : 3, payLoads, 0, payloadsize);
@@ -566,13 +562,7 @@ namespace cyvoVik
             hexFileHeadInfo.getDfuHexFileHeadInfo(this.hexfile);
 
             apphexDataSize = hexFileHeadInfo.app_size + hexFileHeadInfo.table_size;
-            // The 0xFF fill is overwritten by the copy right after, because the copy length equals
-            // the buffer size.
             apphexData = new byte[apphexDataSize];
-            for (uint i = 0; i < this.apphexDataSize; i++)
-            {
-                this.apphexData[i] = 0xFF;
-            }
             // The application data starts after the header, and the soft device and bootloader
             // follow it.
             Array.Copy(this.hexfile, HEX_HEAD_SIZE, this.apphexData, 0, apphexDataSize);
@@ -581,10 +571,6 @@ namespace cyvoVik
             {
                 boothexDataSize = hexFileHeadInfo.sd_size + hexFileHeadInfo.bl_size;
                 boothexData = new byte[boothexDataSize];
-                for (uint i = 0; i < this.boothexDataSize; i++)
-                {
-                    this.boothexData[i] = 0xFF;
-                }
                 // boothexData holds the soft device first and then the bootloader; the bootloader
                 // sender skips sd_size bytes to reach its part.
                 Array.Copy(this.hexfile, (HEX_HEAD_SIZE + apphexDataSize), this.boothexData, 0, boothexDataSize);
@@ -675,7 +661,7 @@ namespace cyvoVik
                 0x1D,                       //report_id
                 0x00,                       //SerialL
                 0x8B,                       //cmd
-                (byte)0x01,                 //dfu start
+                (byte)dfuCmdType_t.CMD_DFU_START,  //dfu start
 
                 (byte)((this.hexFileHeadInfo.hexPID >> 0) & 0xff),
                 (byte)((this.hexFileHeadInfo.hexPID >> 8) & 0xff),
@@ -844,7 +830,6 @@ namespace cyvoVik
         public void waniusb_senddfu_bootloaderUpdate()
         {
             byte[] txdata = new byte[64];
-            Array.Clear(txdata, 0, txdata.Length);
             txdata[0] = 0x9E;           //report_id
             txdata[1] = (byte)((this.flash_update_packetIndex >> 0) & 0xff);  //SerialL
             txdata[2] = (byte)((this.flash_update_packetIndex >> 8) & 0xff);  //serialH
