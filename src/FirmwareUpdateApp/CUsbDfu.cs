@@ -183,7 +183,7 @@ namespace FirmwareUpdateApp
         {
             this.stop_ReadInfo();
 
-            byte[] systenInfo = new byte[5];
+            byte[] mac = new byte[5];
             if (logDevice == (byte)jalroRio.wanidef.LOG_DEVICE_t.USB_SELF_DEVICE)
             {
                 uint pid;
@@ -203,8 +203,8 @@ namespace FirmwareUpdateApp
                 mcu1Info.usbPID = (ushort)(pData[31] | pData[32] << 8);
                 mcu1Info.wirelessConnected = false;
 
-                Array.Copy(pData, 6, systenInfo, 0, systenInfo.Length);
-                mcu1Info.mac = jalroRio.wanisharetoall.ToHexString(systenInfo);
+                Array.Copy(pData, 6, mac, 0, mac.Length);
+                mcu1Info.mac = jalroRio.wanisharetoall.ToHexString(mac);
 
                 mcu1Info.dfumode = pData[11] > 0;
                 if (mcu1Info.dfumode == true)

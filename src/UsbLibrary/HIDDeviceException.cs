@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
 
 namespace UsbLibrary
 {
@@ -10,18 +9,18 @@ namespace UsbLibrary
     public class HIDDeviceException : ApplicationException
     {
         public HIDDeviceException(string strMessage)
-        : base(strMessage)
-                {
-        }
-            /// <summary>
-            /// Adds the last Win32 error code in hexadecimal, so it must be called right after the
-            /// failing Windows call, before any other call can overwrite that code.
-            /// </summary>
-            public static HIDDeviceException GenerateWithWinError(string strMessage)
+            : base(strMessage)
         {
-            return new HIDDeviceException( string.Format("Msg:{0} WinEr:{1:X8}", strMessage, Marshal.GetLastWin32Error()));
         }
-            public static HIDDeviceException GenerateError(string strMessage)
+        /// <summary>
+        /// Adds the last Win32 error code in hexadecimal, so it must be called right after the
+        /// failing Windows call, before any other call can overwrite that code.
+        /// </summary>
+        public static HIDDeviceException GenerateWithWinError(string strMessage)
+        {
+            return new HIDDeviceException(string.Format("Msg:{0} WinEr:{1:X8}", strMessage, Marshal.GetLastWin32Error()));
+        }
+        public static HIDDeviceException GenerateError(string strMessage)
         {
             return new HIDDeviceException(string.Format("Msg:{0}", strMessage));
         }
