@@ -121,7 +121,7 @@ namespace FirmwareUpdateApp
             byte commandID;
             byte logDev;
 
-            if (false == wanisharetoall.isPacketRight(ref (usbDataReceiveBuffer), size))
+            if (false == wanisharetoall.isPacketRight(ref usbDataReceiveBuffer, size))
             {
                 return;
             }
@@ -133,7 +133,7 @@ namespace FirmwareUpdateApp
                 {
                     // Only an info reply whose byte 3 is zero is parsed; its 59-byte payload
                     // begins at byte 4.
-                    if ((usbDataReceiveBuffer[3]) == 0)
+                    if (usbDataReceiveBuffer[3] == 0)
                     {
                         Array.Copy(usbDataReceiveBuffer, 4, info, 0, info.Length);
                         getsystemInfo(ref info, logDev);

@@ -112,7 +112,7 @@ namespace FirmwareUpdateApp
             byte commandID;
             byte logDev;
 
-            if (false == wanisharetoall.isPacketRight(ref (usbDataReceiveBuffer), size))
+            if (false == wanisharetoall.isPacketRight(ref usbDataReceiveBuffer, size))
             {
                 return;
             }
@@ -122,7 +122,7 @@ namespace FirmwareUpdateApp
             {
                 if (commandID == (byte)wanidef.DRIVER_CMD_T.DRIVER_SYSTEM_CMD)
                 {
-                    if ((usbDataReceiveBuffer[3]) == 0)
+                    if (usbDataReceiveBuffer[3] == 0)
                     {
                         // The 59-byte info payload begins after the 4-byte header, provided status
                         // byte 3 is zero.
